@@ -1,0 +1,54 @@
+using Microsoft.Extensions.Logging;
+using Serilog;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace CertificatesTool.Output
+{
+    /// <summary>
+    /// Produces the logger factory for operations, switching logging off when the output must stay
+    /// machine-readable.
+    /// </summary>
+    public class LoggerFactoryFactory
+    {
+
+        public LoggerFactoryFactory() : this(null)
+        {
+        }
+
+        public LoggerFactoryFactory(ILoggerFactory loggerFactory)
+        {
+
+            LoggerFactory = loggerFactory;
+
+        }
+
+        public ILoggerFactory LoggerFactory { get; }
+
+        public ILoggerFactory CreateLoggerFactory(LogLevel logLevel, IOutputFormatter formatter = null)
+        {
+            // JSON output goes to the console too, so log lines would corrupt it; a null factory
+            // drops them.
+            if (formatter is JsonOutputFormatter)
+            {
+                return new NullLoggerFactory();
+            }
+
+            var factory = LoggerFactory;
+
+            // An injected factory always wins over the log level and is returned as is, so it is
+            // shared, not owned by the caller.
+            return factory != null ? factory :
+               Microsoft.Extensions.Logging.LoggerFactory.Create(builder =>
+               {
+                   var x = builder.AddSerilog(dispose: true);
+
+                   builder
+                                .AddFilter("Microsoft", LogLevel.Warning)
+                                .AddFilter("System", LogLevel.Warning)
+                                .AddFilter(typeof(CertificatesTool.CertManager).Namespace, logLevel)
+                                .AddFilter("Certificates", logLevel);
+               });
+        }
+    }
+
+}
