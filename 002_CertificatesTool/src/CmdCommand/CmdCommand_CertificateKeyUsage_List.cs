@@ -29,7 +29,7 @@ namespace CertificatesTool.CmdCommand
 				if (Help!.HasValue())
 				{
 					cmdApp.ShowHelp(CommandName);
-					return CrtErr.NO_ERROR;
+					return WellKnownExitCodes.Success;
 				}
 
 				CommonCommandsExecute();

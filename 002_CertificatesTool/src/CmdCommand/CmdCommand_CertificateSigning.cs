@@ -62,6 +62,7 @@ namespace CertificatesTool.CmdCommand
 
 				_trust = cfg.Option("-t | --trusted", "Don't verify certificate and issuer certificate", CommandOptionType.NoValue);
 				_nochain = cfg.Option("-nc | --nochain", "Don't put the chain of the certificates to the output", CommandOptionType.NoValue);
+				_chain = cfg.Option("-ch | --chain <file>", "Intermediate certificates to put into the chain (.pem | .pfx)", CommandOptionType.MultipleValue);
 
 				ConfigureCommonOptions(cfg);
 			}, ThrowOnError).OnExecute(() => {
@@ -69,8 +70,8 @@ namespace CertificatesTool.CmdCommand
 				if (_out!.HasValue() && _issuer!.HasValue())
 				{
 					using ILoggerFactory loggerFactory = CreateLoggerFactory(LogLevel);
-					// _chain is never assigned in Configure, so this always yields an empty list
-					// of intermediates.
+					// Each --chain file is an intermediate certificate; without the option the list
+					// of intermediates is empty.
 					var intermediateCertificates =
 							_chain?.HasValue() ?? false
 									? _chain.Values!.Select(x => new CertificatePairPackage(x, null, null, null) { MainFileCmdParameterName = _chain.LongName.AsParam() }).ToList()

@@ -31,7 +31,7 @@ namespace CertificatesTool.CmdCommand
 			_verify.OnExecute(() => {
 				CommonCommandsExecute();
 				cmdApp.ShowHelp(CommandName);
-				return CrtErr.NO_ERROR;
+				return WellKnownExitCodes.Success;
 			});
 
 

@@ -32,7 +32,7 @@ namespace CertificatesTool.CmdCommand
 			_list.OnExecute(() => {
 				CommonCommandsExecute();
 				cmdApp.ShowHelp(CommandName);
-				return CrtErr.NO_ERROR;
+				return WellKnownExitCodes.Success;
 			});
 
 			// Each child gets ThrowOnError before Configure, because Configure reads it when

@@ -20,12 +20,12 @@ namespace CertificatesTool.Data
         /// The file names may be null when the matching options were not given; Expectation and
         /// States are always created so object initializers can set their members.
         /// </summary>
-        public CertificatePairPackage(string certificateFileName, string keyFileName, string passwordFileName, string algorithm = null)
+        public CertificatePairPackage(string inFile, string inKey, string pwdPath, string pwdAlgorithm = null)
         {
-            MainFileName = certificateFileName;
-            PrivateKeyFileName = keyFileName;
-            PasswordFileName = passwordFileName;
-            Algorithm = algorithm;
+            MainFileName = inFile;
+            PrivateKeyFileName = inKey;
+            PasswordFileName = pwdPath;
+            Algorithm = pwdAlgorithm;
             Expectation = new CertificatePackageExpectation();
             States = new CertificateStates();
         }

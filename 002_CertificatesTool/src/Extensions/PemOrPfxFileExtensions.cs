@@ -367,7 +367,7 @@ public static class PemOrPfxFileExtensions
             throw new ArgumentNullException(nameof(bCert));
         }
 
-        if (ext == FileCertificateType.PKCS12)
+        if (ext == FileCertificateType.Pfx)
         {
             bChain ??= [];
             bCert.StorePFX(file, privateKey, bChain, password);
@@ -390,7 +390,7 @@ public static class PemOrPfxFileExtensions
         return PfxExtensions.Any(x => ext == x);
     }
 
-    public static string GetExtension(string path)
+    public static string GetExtension(this string path)
     {
 #pragma warning disable CA1304
         return Path.GetExtension(path)

@@ -105,7 +105,7 @@ namespace CertificatesTool.Operation
                 Log.LogDebug(EventId, "Parsing private key length [keyLength={keylength}]", keyLenght);
                 // A value that does not parse gives null rather than an error, and the default
                 // length is used.
-                _request.KeyLength = keyLenght.ParseOrDefault<int?>();
+                _request.KeyLength = keyLenght.ParseOrDefault(null);
 
                 Log.LogDebug(EventId, "Key length: [keyLength={keylength}]", _request.KeyLength);
             }

@@ -9,6 +9,7 @@ using Org.BouncyCastle.OpenSsl;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Utilities;
 using Org.BouncyCastle.X509;
+using X509Certificate = Org.BouncyCastle.X509.X509Certificate;
 using Org.BouncyCastle.X509.Extension;
 using _BC = Certificates.BouncyCastle;
 using _CG = Certificates.CertificateGenerators;
@@ -84,7 +85,7 @@ namespace CertificatesTool.Operation
                 Log.LogError(EventId,
                              "Input file doesn't contains primary key [file='{file}']",
                              inFile);
-                return (int)ExitCode.NO_PRIVATE_KEY;
+                return WellKnownExitCodes.FileNotFoundOrMismatch;
             }
 
             // Reached only when winCert is set; it then supplies the private key when the file
@@ -96,10 +97,10 @@ namespace CertificatesTool.Operation
                     Log.LogError(EventId,
                                  "Certificate doesn't contains primary key [file='{file}]']",
                                  inFile);
-                    return (int)ExitCode.PRIVATEKEY_NOT_FOUND;
+                    return WellKnownExitCodes.FileNotFoundOrMismatch;
                 }
 
-                 pair = _BC.DotNetUtilities.GetKeyPair(winCert.GetPrivateKey());
+                 pair = Org.BouncyCastle.Security.DotNetUtilities.GetKeyPair(winCert.GetPrivateKey());
             }
 
             // A key pair is required to sign the request; without an input file pair also stays
@@ -109,7 +110,7 @@ namespace CertificatesTool.Operation
                 Log.LogError(EventId,
                              "Input file doesn't contains primary key [file='{file}']",
                              inFile);
-                return (int)ExitCode.NO_PRIVATE_KEY;
+                return WellKnownExitCodes.FileNotFoundOrMismatch;
             }
 
             var request = new _M.Request.CertificateOperationRequest();
@@ -128,7 +129,7 @@ namespace CertificatesTool.Operation
             // and its exit code returned.
             if (String.IsNullOrEmpty(subject) && !TryGetSubject(winCert, bCert, null, out subject))
             {
-                exitCode = (int)ExitCode.SUBJECT_REQUIRED;
+                exitCode = WellKnownExitCodes.MissingRequiredParameter;
                 ValidateRequiredParameter(subject, nameof(subject), out exitCode);
                 return exitCode;
             }
@@ -188,7 +189,7 @@ namespace CertificatesTool.Operation
                 if (!_E.EnumExtensions.TryParseEnumInt32FlagsList<_MTypes.CertificateKeyUsage>(keyUsagesStr, ref keyUsages))
                 {
                     Log.LogError(EventId, "Parsing key usages failed [usages={usages}]", keyUsagesStr);
-                    return (int)ExitCode.CERTIFICATE_KEY_USAGE_PARSING_FAILED;
+                    return WellKnownExitCodes.InputParametersMismatch;
                 }
 
                 request.KeyUsage = keyUsages;
@@ -202,7 +203,7 @@ namespace CertificatesTool.Operation
                 if (!_E.EnumExtensions.TryParseEnumInt32FlagsList<_MTypes.CertificateExtendedKeyUsage>(eKeyUsagesStr, ref eKeyUsages))
                 {
                     Log.LogError(EventId, "Parsing extended key usages failed [eusages={eusages}]", eKeyUsagesStr);
-                    return (int)ExitCode.CERTIFICATE_KEY_EXTENDED_USAGE_PARSING_FAILED;
+                    return WellKnownExitCodes.InputParametersMismatch;
                 }
 
                 request.ExtendedKeyUsage = eKeyUsages;
@@ -234,7 +235,7 @@ namespace CertificatesTool.Operation
             if (csr == null)
             {
                 Log.LogError(EventId, "Generating CSR failed.");
-                return (int)ExitCode.NO_OUTPUT_CSR;
+                return WellKnownExitCodes.CertificateGenerationFailed;
             }
 
             Log.LogDebug(EventId, "Saving csr to PEM [file='{file}']", outFile);
@@ -259,7 +260,7 @@ namespace CertificatesTool.Operation
 
             Log.LogInformation(EventId, "Certificate signing request 'CSR' stored to the file [file='{file}']", outFile);
 
-            return (int)ExitCode.SUCCESS;
+            return WellKnownExitCodes.Success;
         }
 
         /// <summary>
@@ -320,7 +321,7 @@ namespace CertificatesTool.Operation
         /// </summary>
         private bool ValidateAlterNamesPrefixes(string[] alterNames, bool invokeFail, out int exitCode)
         {
-            exitCode = (int)ExitCode.SUCCESS;
+            exitCode = WellKnownExitCodes.Success;
 
             var success = alterNames
                 .Select(x => x.ToLowerInvariant())
@@ -330,7 +331,7 @@ namespace CertificatesTool.Operation
             // with ||.
             if (!success | invokeFail)
             {
-                exitCode = (int)ExitCode.ARGUMENT_EXCEPTION;
+                exitCode = WellKnownExitCodes.InputParametersMismatch;
                 Log.LogError(EventId, "Alter names prefixes doesn't match [allowedPrefixValues={prefixes},values={alterNames}]", PrefixesUnion.ToUpperInvariant(), alterNames);
             }
 

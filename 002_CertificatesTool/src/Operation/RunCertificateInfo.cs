@@ -9,6 +9,7 @@ using CertificatesTool.Extensions;
 using CertificatesTool.Output;
 using Microsoft.Extensions.Logging;
 using Org.BouncyCastle.X509;
+using X509Certificate = Org.BouncyCastle.X509.X509Certificate;
 using _BC = Certificates.BouncyCastle;
 using _CG = Certificates.CertificateGenerators;
 using _E = Certificates.Extensions;
@@ -116,7 +117,7 @@ namespace CertificatesTool.Operation
                         if (ourOwnCert == null)
                         {
                             Log.LogError(EventId, "Error converting certifiacate to X509Certificate2");
-                            return (int)ExitCode.CERT_CONVERT;
+                            return WellKnownExitCodes.CertificateConvertingError;
                         }
                         DisplayOurOwnCertificateInfoLog(ourOwnCert);
                     }
@@ -129,13 +130,13 @@ namespace CertificatesTool.Operation
 
             #endregion
 
-            return (int)ExitCode.SUCCESS;
+            return WellKnownExitCodes.Success;
         }
 
         /// <summary>
         /// Shows every certificate in the given Windows store whose friendly name or common name
-        /// equals name; with no name, every certificate in the store is shown. Returns the first
-        /// error code met, or SUCCESS.
+        /// equals name and whose thumbprint equals thumb, each filter applied only when given.
+        /// Returns the first error code met, or SUCCESS.
         /// </summary>
         public int InfoAndReturnExitCode(
             string storeNameStr, string storeLocationStr, 
@@ -157,14 +158,14 @@ namespace CertificatesTool.Operation
 
             if (!Enum.TryParse(storeNameStr, ignoreCase: true, out StoreName storeName))
             {
-                exitCode = (int)ExitCode.INVALID_STORENAME;
+                exitCode = WellKnownExitCodes.ParseError;
                 Log.LogError(EventId, "Parsing windows StoreName failed [sn={storename}, code={exitCode}]", storeNameStr, exitCode);
                 return exitCode;
             }
 
             if (!Enum.TryParse(storeLocationStr, ignoreCase: true, out StoreLocation storeLocation))
             {
-                exitCode = (int)ExitCode.INVALID_STORELOCATION;
+                exitCode = WellKnownExitCodes.ParseError;
                 Log.LogError(EventId, "Parsing windows StoreLocation failed [sl={storelocation}, code={exitCode}]", storeLocationStr, exitCode);
                 return exitCode;
             }
@@ -178,8 +179,8 @@ namespace CertificatesTool.Operation
                 return exitCode;
             }
 
-            // Requires a name or a thumbprint, but only the name is used to filter below; with
-            // only a thumbprint, all certificates are listed.
+            // Requires a name or a thumbprint; both filter below, the thumbprint
+            // case-insensitively as export does.
             if (!ValidateAtLeastOneIsRequired(name, thumb, "FriendlyName", nameof(thumb), out exitCode))
             {
                 return exitCode;
@@ -188,10 +189,12 @@ namespace CertificatesTool.Operation
             var certs = _OW.WindowsCertificateStorage.GetAllStorageCertificates(storeName, storeLocation);
 
             var isName = !String.IsNullOrEmpty(name);
+            var isThumb = !String.IsNullOrEmpty(thumb);
 
             var tuple = certs
                 .Select(x => new { WinCert = x, FriendlyName = x.GetFriendlyNameOrCommonName() })
                 .Where(x => !isName || x.FriendlyName == name)
+                .Where(x => !isThumb || string.Equals(x.WinCert.Thumbprint, thumb, StringComparison.OrdinalIgnoreCase))
                 .Select((x) =>
                 {
                     var bCert = _E.PEMvsPFXConvertExtensions.Convert(x.WinCert);
@@ -230,7 +233,7 @@ namespace CertificatesTool.Operation
                 })
                 .ToList();
 
-            exitCode = (int)ExitCode.SUCCESS;
+            exitCode = WellKnownExitCodes.Success;
 
             foreach (var tupleItem in tuple)
             {
@@ -238,7 +241,7 @@ namespace CertificatesTool.Operation
                 // is kept.
                 var singleExitCode = InfoFromFileAndReturnExitCode(tupleItem, showInWindow: false, showChain: false, commandLineContext);
 
-                if (singleExitCode != (int)ExitCode.SUCCESS && exitCode == (int)ExitCode.SUCCESS)
+                if (singleExitCode != WellKnownExitCodes.Success && exitCode == WellKnownExitCodes.Success)
                 {
                     exitCode = singleExitCode;
                 }
@@ -271,7 +274,7 @@ namespace CertificatesTool.Operation
 
             Log.LogInformation(EventId, compress);
 
-            return (int)ExitCode.SUCCESS;
+            return WellKnownExitCodes.Success;
         }
 
         public int RunListExtendedKeyUsage(CommandLineContext commandLineContext)
@@ -289,7 +292,7 @@ namespace CertificatesTool.Operation
 
             Log.LogInformation(EventId, compress);
 
-            return (int)ExitCode.SUCCESS;
+            return WellKnownExitCodes.Success;
         }
 
         public int RunListCipherEncryptionAlgorithm(CommandLineContext commandLineContext)
@@ -315,7 +318,7 @@ namespace CertificatesTool.Operation
             Log.LogInformation(EventId, "Algorithms: {algorithms}", algorithms);
             Log.LogInformation(EventId, "Modes: {modes}", modes);
 
-            return (int)ExitCode.SUCCESS;
+            return WellKnownExitCodes.Success;
         }
 
         private string[] GetCertificateKeyUsages()
