@@ -1,0 +1,108 @@
+using System.Security.Cryptography.X509Certificates;
+using Xunit;
+
+namespace Security.Tests;
+
+/// <summary>
+/// The 'Windows Certificate Storage' jobs on .NET's X509Store, CurrentUser My; each test removes
+/// the certificate it installs.
+/// </summary>
+public class StoreJobTests : CcuTestBase
+{
+    private X509Certificate2 Install()
+    {
+        SelfSigned(subject: $"CN={Subject}");
+        Assert.Equal(0, Ccu("win-store", "install", "-f", F("a.pem"), "-l", "CurrentUser", "-s", "My"));
+        return X509Certificate2.CreateFromPemFile(F("a.pem"));
+    }
+
+    private readonly string Subject = $"store{Guid.NewGuid():N}.test";
+
+    [Fact]
+    public void InstallAddsCertificateWithKey()
+    {
+        var cert = Install();
+        try
+        {
+            using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadOnly);
+            Assert.True(store.Certificates.Find(X509FindType.FindByThumbprint, cert.Thumbprint, false).Single().HasPrivateKey);
+        }
+        finally
+        {
+            RemoveFromStore(cert, StoreName.My);
+        }
+
+        Assert.Equal(-101, Ccu("win-store", "install", "-f", F("a.pem"), "-l", "CurrentUser", "-s", "Nope"));
+        Assert.Equal(-1, Ccu("win-store", "install", "-f", F("a.pem"), "-l", "LocalMachine", "-s", "My"));
+    }
+
+    [Fact]
+    public void ListShowsThumbprintAndName()
+    {
+        var cert = Install();
+        try
+        {
+            Assert.Equal(0, Ccu("win-store", "list", "-l", "CurrentUser", "-s", "My"));
+            Assert.Contains($"{cert.Thumbprint} | {Subject}", Output);
+            Assert.Equal(0, Ccu("win-store", "list", "-l", "CurrentUser", "-s", "My", "-ca"));
+            Assert.DoesNotContain(cert.Thumbprint, Output);
+        }
+        finally
+        {
+            RemoveFromStore(cert, StoreName.My);
+        }
+
+        Assert.Equal(-105, Ccu("win-store", "list", "-l", "CurrentUser"));
+    }
+
+    [Fact]
+    public void ExportWritesFileNamedAfterCertificateAndSingleFile()
+    {
+        var cert = Install();
+        try
+        {
+            Assert.Equal(0, Ccu("win-store", "export", "-l", "CurrentUser", "-s", "My", "-n", Subject, "-d", F("exp")));
+            var exported = Directory.GetFiles(F("exp")).Single();
+            Assert.StartsWith(Subject, Path.GetFileName(exported));
+            Assert.Equal(cert.Thumbprint, ReadPem(exported).Single().Thumbprint);
+
+            Assert.Equal(0, Ccu("win-store", "export", "-l", "CurrentUser", "-s", "My", "-t", cert.Thumbprint.ToLowerInvariant(), "-sf", "-o", "one.pfx", "-d", F("pfx")));
+            Assert.Equal(cert.Thumbprint, X509CertificateLoader.LoadPkcs12CollectionFromFile(F("pfx/one.pfx"), null).Single().Thumbprint);
+        }
+        finally
+        {
+            RemoveFromStore(cert, StoreName.My);
+        }
+
+        Assert.Equal(-105, Ccu("win-store", "export", "-l", "CurrentUser", "-s", "My"));
+    }
+
+    [Fact]
+    public void InfoShowsOnlyTheSelectedCertificate()
+    {
+        var cert = Install();
+        try
+        {
+            Assert.Equal(0, Ccu("win-store", "info", "-l", "CurrentUser", "-s", "My", "-t", cert.Thumbprint.ToLowerInvariant()));
+            Assert.Contains($"Thumbprint: {cert.Thumbprint}", Output);
+            Assert.Equal(0, Ccu("win-store", "info", "-l", "CurrentUser", "-s", "My", "-t", "00"));
+            Assert.DoesNotContain("Thumbprint:", Output);
+        }
+        finally
+        {
+            RemoveFromStore(cert, StoreName.My);
+        }
+
+        Assert.Equal(-102, Ccu("win-store", "info", "-l", "CurrentUser", "-s", "My"));
+    }
+
+    [Fact]
+    public void LocationsAndStoreNames()
+    {
+        Assert.Equal(0, Ccu("win-store", "locations"));
+        Assert.Contains("CurrentUser | LocalMachine", Output);
+        Assert.Equal(0, Ccu("win-store", "store-names"));
+        Assert.Contains("My | Root", Output);
+    }
+}
