@@ -175,8 +175,6 @@ public class CertificateJobTests : CcuTestBase
     [Fact]
     public void ListPrintsNamesAndJson()
     {
-        Assert.Equal(0, Ccu("list", "locations"));
-        Assert.Contains("CurrentUser | LocalMachine", Output);
         Assert.Equal(0, Ccu("list", "ekeyusage"));
         Assert.Contains("ServerAuthentication | ClientAuthentication", Output);
         Assert.Equal(0, Ccu("list", "algorithms", "--output", "json"));

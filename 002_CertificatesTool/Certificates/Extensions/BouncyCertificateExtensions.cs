@@ -1,6 +1,5 @@
 using System.Net;
 using System.Security.Cryptography;
-using Certificates.BouncyCastle;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Asn1.X509;

@@ -1,5 +1,4 @@
 using System.Security.Cryptography.X509Certificates;
-using Certificates.BouncyCastle;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Operators;
