@@ -23,9 +23,9 @@ namespace Certificates.CertificateGenerators;
 /// </summary>
 public static class CertificateUtils
 {
-    public const string DefaultSigningAlgorithm = "SHA256WITHRSA";
-    public const int DefaultRsaKeyLength = 1024;
-    public const int DefaultEcKeyLength = 256;
+    private const string DefaultSigningAlgorithm = "SHA256WITHRSA";
+    private const int DefaultRsaKeyLength = 1024;
+    private const int DefaultEcKeyLength = 256;
 
     private static readonly SecureRandom Random = new SecureRandom();
 
@@ -197,7 +197,7 @@ public static class CertificateUtils
             ?? throw new ArgumentException($"Unknown signing algorithm '{name}'", nameof(name));
     }
 
-    private static string DefaultSigningAlgorithmFor(AsymmetricKeyParameter key) => key is ECPrivateKeyParameters ? "SHA256WITHECDSA" : DefaultSigningAlgorithm;
+    internal static string DefaultSigningAlgorithmFor(AsymmetricKeyParameter key) => key is ECPrivateKeyParameters ? "SHA256WITHECDSA" : DefaultSigningAlgorithm;
 
     private static AsymmetricCipherKeyPair GenerateKeyPair(string signingAlgorithm, int? keyLength)
     {

@@ -27,7 +27,6 @@ public static class AsymmetricCipherKeyPairExtensions
             ECPrivateKeyParameters ec when ec.PublicKeyParamSet != null
                 => new ECPublicKeyParameters(ec.AlgorithmName, ec.Parameters.G.Multiply(ec.D).Normalize(), ec.PublicKeyParamSet),
             ECPrivateKeyParameters ec => new ECPublicKeyParameters(ec.AlgorithmName, ec.Parameters.G.Multiply(ec.D).Normalize(), ec.Parameters),
-            DsaPrivateKeyParameters dsa => new DsaPublicKeyParameters(dsa.Parameters.G.ModPow(dsa.X, dsa.Parameters.P), dsa.Parameters),
             _ => throw new NotSupportedException($"Key type is not supported: {privateKey.GetType().Name}")
         };
 

@@ -1,8 +1,8 @@
 using System.Security.Cryptography.X509Certificates;
+using Certificates.CertificateGenerators;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Operators;
-using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.OpenSsl;
 using Org.BouncyCastle.Security;
@@ -57,7 +57,7 @@ public static class PEMvsPFXConvertExtensions
         generator.SetNotBefore(DateTime.UtcNow.Date);
         generator.SetNotAfter(DateTime.UtcNow.Date.AddDays(1));
         generator.SetPublicKey(keyPair.Public);
-        var algorithm = keyPair.Private is ECPrivateKeyParameters ? "SHA256WITHECDSA" : "SHA256WITHRSA";
+        var algorithm = CertificateUtils.DefaultSigningAlgorithmFor(keyPair.Private);
         var bCert = generator.Generate(new Asn1SignatureFactory(algorithm, keyPair.Private, new SecureRandom()));
         return bCert.Convert(keyPair, friendlyName, password);
     }

@@ -24,8 +24,8 @@ public class CertificateOperationRequest
         }
     }
 
-    public DateTime StartDate { get; set; } = DateTime.Now.Date;
-    public DateTime Expiration { get; set; } = DateTime.Now.Date.AddDays(90);
+    public DateTime StartDate { get; set; }
+    public DateTime Expiration { get; set; }
     public bool IsCACertificate { get; set; }
     public string Subject { get; set; }
     public string CertificateKeyFile { get; set; }
