@@ -1,6 +1,7 @@
 using System.Security.Cryptography.X509Certificates;
 using CertificatesTool;
 using Serilog;
+using Serilog.Events;
 using Serilog.Sinks.SystemConsole.Themes;
 using Xunit;
 
@@ -40,7 +41,8 @@ public abstract class CcuTestBase : IDisposable
     {
         _output.GetStringBuilder().Clear();
         // The tool's logger factories dispose the global logger after each command.
-        Log.Logger = new LoggerConfiguration().WriteTo.Console(outputTemplate: KnownLogTemplates.NoStamp, theme: ConsoleTheme.None).CreateLogger();
+        // It is configured as Program.Main configures it.
+        Log.Logger = new LoggerConfiguration().MinimumLevel.Verbose().WriteTo.Console(LogEventLevel.Verbose, KnownLogTemplates.NoStamp, theme: ConsoleTheme.None).CreateLogger();
         return new CertManager().Start(args);
     }
 

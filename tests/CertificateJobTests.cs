@@ -27,6 +27,15 @@ public class CertificateJobTests : CcuTestBase
     }
 
     [Fact]
+    public void VerboseAddsTheDebugLines()
+    {
+        SelfSigned();
+        Assert.DoesNotContain("Subject: [subject=", Output);
+        Assert.Equal(0, Ccu("self-signed", "-o", F("v.pem"), "-s", "CN=v", "-v"));
+        Assert.Contains("Subject: [subject=CN=v]", Output);
+    }
+
+    [Fact]
     public void SelfSignedRejectsPasswordWithoutAlgorithmMissingSubjectAndUnknownUsage()
     {
         Assert.Equal(-102, Ccu("self-signed", "-o", F("a.pem"), "-s", "CN=a", "-p", F("pwd")));
@@ -124,6 +133,7 @@ public class CertificateJobTests : CcuTestBase
         Assert.DoesNotContain("PRIVATE KEY", File.ReadAllText(F("b.pem")));
 
         Assert.Equal(-102, Ccu("convert", "-f", F("a.pem"), "-o", F("c.pfx"), "-po", F("pwd")));
+        Assert.Contains("Missing required parameter '--algorithmo'", Output);
     }
 
     [Fact]

@@ -12,6 +12,7 @@ using System.Reflection;
 using System.Runtime.Loader;
 #endif
 using Serilog;
+using Serilog.Extensions.Logging;
 
 using Microsoft.Extensions.Logging;
 
@@ -201,10 +202,10 @@ namespace CertificatesTool
                      {
                          var x = builder.AddSerilog(dispose: true);
 
-                         builder.AddFilter("Microsoft", LogLevel.Warning)
-                                .AddFilter("System", LogLevel.Warning)
-                                .AddFilter(typeof(CertManager).Namespace, logLevel)
-                                .AddFilter("Certificates", logLevel);
+                         builder.AddFilter<SerilogLoggerProvider>("Microsoft", LogLevel.Warning)
+                                .AddFilter<SerilogLoggerProvider>("System", LogLevel.Warning)
+                                .AddFilter<SerilogLoggerProvider>(typeof(CertManager).Namespace, logLevel)
+                                .AddFilter<SerilogLoggerProvider>("Certificates", logLevel);
                      });
         }
     }

@@ -83,6 +83,8 @@ namespace CertificatesTool.CmdCommand
                             {
                                 MainFileCmdParameterName = ParseExtensions.AsParam(_outCrt.LongName),
                                 PrivateKeyCmdParameterName = ParseExtensions.AsParam(_outKey.LongName),
+                                PasswordParameterName = ParseExtensions.AsParam(_outPwdFile.LongName),
+                                AlgorithmCmdParameterName = ParseExtensions.AsParam(_outAlgorithm.LongName),
                                 Expectation =
                                 {
                                     IsMainFileRequired = true,

@@ -90,7 +90,7 @@ namespace CertificatesTool.CmdCommand
 					// The output file may overwrite an existing one. The password and algorithm,
 					// if given, encrypt it.
 					var outCrt = new CertificatePairPackage(
-							_out.Value(), null, _outPwd?.Value(), _outAlgorithm?.Value()) { MainFileCmdParameterName = _out.LongName.AsParam(), Expectation = { IsMainFileRequired = true, AllowOverwrite = true } };
+							_out.Value(), null, _outPwd?.Value(), _outAlgorithm?.Value()) { MainFileCmdParameterName = _out.LongName.AsParam(), PasswordParameterName = _outPwd?.LongName?.AsParam(), AlgorithmCmdParameterName = _outAlgorithm?.LongName?.AsParam(), Expectation = { IsMainFileRequired = true, AllowOverwrite = true } };
 
 					var runner = new RunCertificateSigning(loggerFactory);
 					var req = new SignCertificateArgs { 

@@ -47,7 +47,7 @@ public class CmdCommand_Merge : CmdCommandBase
                     {
                         // The logger factory is disposed when this block exits, so the operation
                         // must finish inside it.
-                        using var loggerFactory = base.CreateLoggerFactory(CommandLineContext.LogLevel);
+                        using var loggerFactory = base.CreateLoggerFactory(LogLevel);
 
                         var args = new CertificateMergeArgs(_inFiles.Values,
                                                             _outFile.Value());

@@ -121,6 +121,8 @@ public class CmdCommand_WindowsCertificateStore_Export : CmdCommandBase
                             {
                                 MainFileCmdParameterName = _outCrt.LongName.AsParam(),
                                 PrivateKeyCmdParameterName = _outKey.LongName.AsParam(),
+                                PasswordParameterName = _outPwd.LongName.AsParam(),
+                                AlgorithmCmdParameterName = _outAlgorithm.LongName.AsParam(),
 
                                 Expectation =
                                 {

@@ -55,7 +55,7 @@ public class CmdCommand_WindowsCertificateStore_Export_List : CmdCommandBase
                     // returned.
                     if (_location.HasValue() && _store.HasValue())
                     {
-                        using var loggerFactory = CreateLoggerFactory(CommandLineContext.LogLevel);
+                        using var loggerFactory = CreateLoggerFactory(LogLevel);
 
                         var op = new RunWindowsCertificateStorage_List(loggerFactory);
 

@@ -69,7 +69,7 @@ public class CmdCommand_WindowsCertificateStore_Info : CmdCommandBase
                     // operation.
                     if (_store.HasValue() && _location.HasValue())
                     {
-                        using var loggerFactory = CreateLoggerFactory(CommandLineContext.LogLevel);
+                        using var loggerFactory = CreateLoggerFactory(LogLevel);
 
                         var op = new RunCertificateInfo(loggerFactory);
 

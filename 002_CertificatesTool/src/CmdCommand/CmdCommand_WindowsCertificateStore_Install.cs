@@ -73,7 +73,7 @@ public class CmdCommand_WindowsCertificateStore_Install : CmdCommandBase
 
                     CommonCommandsExecute();
 
-                    using var loggerFactory = CreateLoggerFactory(CommandLineContext.LogLevel);
+                    using var loggerFactory = CreateLoggerFactory(LogLevel);
 
                     // inKey is passed along, but no key parameter name is set, so only the
                     // certificate and password options have names for messages.
@@ -135,7 +135,7 @@ public class CmdCommand_WindowsCertificateStore_Location_List : CmdCommandBase
                        }
 
                        CommonCommandsExecute();
-                       using var loggerFactory = CreateLoggerFactory(CommandLineContext.LogLevel);
+                       using var loggerFactory = CreateLoggerFactory(LogLevel);
 
                        var op = new RunWindowsCertificateStorage(loggerFactory);
 
@@ -180,7 +180,7 @@ public class CmdCommand_WindowsCertificateStore_StoreNames_List : CmdCommandBase
                        }
 
                        CommonCommandsExecute();
-                       using var loggerFactory = CreateLoggerFactory(CommandLineContext.LogLevel);
+                       using var loggerFactory = CreateLoggerFactory(LogLevel);
 
                        var op = new RunWindowsCertificateStorage(loggerFactory);
 

@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Logging;
 using Serilog;
+using Serilog.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace CertificatesTool.Output
@@ -43,10 +44,10 @@ namespace CertificatesTool.Output
                    var x = builder.AddSerilog(dispose: true);
 
                    builder
-                                .AddFilter("Microsoft", LogLevel.Warning)
-                                .AddFilter("System", LogLevel.Warning)
-                                .AddFilter(typeof(CertificatesTool.CertManager).Namespace, logLevel)
-                                .AddFilter("Certificates", logLevel);
+                                .AddFilter<SerilogLoggerProvider>("Microsoft", LogLevel.Warning)
+                                .AddFilter<SerilogLoggerProvider>("System", LogLevel.Warning)
+                                .AddFilter<SerilogLoggerProvider>(typeof(CertificatesTool.CertManager).Namespace, logLevel)
+                                .AddFilter<SerilogLoggerProvider>("Certificates", logLevel);
                });
         }
     }
