@@ -1,5 +1,8 @@
+using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using CertificatesTool;
+using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -59,6 +62,20 @@ public class CertificateJobTests : CcuTestBase
         Assert.Equal(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment, usage.KeyUsages);
         var eku = request.CertificateExtensions.OfType<X509EnhancedKeyUsageExtension>().Single();
         Assert.Equal("1.3.6.1.5.5.7.3.1", eku.EnhancedKeyUsages[0].Value);
+
+        // With no subject and no names given, both come from the input certificate.
+        using var key = RSA.Create(2048);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddDnsName("san.test");
+        names.AddIpAddress(IPAddress.Parse("192.0.2.1"));
+        var source = new CertificateRequest("CN=san.test", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1) { CertificateExtensions = { names.Build() } };
+        File.WriteAllText(F("san.pem"), source.CreateSelfSigned(DateTimeOffset.Now, DateTimeOffset.Now.AddDays(1)).ExportCertificatePem() + "\n" + key.ExportRSAPrivateKeyPem());
+        Assert.Equal(0, Ccu("csr", "-f", F("san.pem"), "-o", F("san.csr")));
+        var copied = CertificateRequest.LoadSigningRequestPem(File.ReadAllText(F("san.csr")), HashAlgorithmName.SHA256, CertificateRequestLoadOptions.UnsafeLoadCertificateExtensions);
+        Assert.Equal("CN=san.test", copied.SubjectName.Name);
+        var copiedNames = copied.CertificateExtensions.OfType<X509SubjectAlternativeNameExtension>().Single();
+        Assert.Equal(["san.test"], copiedNames.EnumerateDnsNames());
+        Assert.Equal("192.0.2.1", copiedNames.EnumerateIPAddresses().Single().ToString());
     }
 
     [Fact]
@@ -100,6 +117,8 @@ public class CertificateJobTests : CcuTestBase
         Csr();
         Assert.Equal(-106, Ccu("sign", "-f", F("a.csr"), "-i", F("a.pem"), "-o", F("bad.pem"), "-d", "30"));
         Assert.Equal(-105, Sign("bad.pem", "--notbefore", "2027-02-01", "--notafter", "2027-01-01"));
+        Assert.Equal(-105, Sign("bad.pem", "-d", "abc"));
+        Assert.DoesNotContain("notAfter < notBefore", Output);
         Assert.False(File.Exists(F("bad.pem")));
     }
 
@@ -178,6 +197,11 @@ public class CertificateJobTests : CcuTestBase
         var pfx = X509CertificateLoader.LoadPkcs12CollectionFromFile(F("bundle.pfx"), string.Empty);
         Assert.Equal(expected.Order(), pfx.Select(x => x.Thumbprint).Order());
 
+        // A bundle of two self-signed roots keeps both.
+        File.WriteAllText(F("roots.pem"), ReadPem("a.pem")[0].ExportCertificatePem() + "\n" + X509CertificateLoader.LoadPkcs12FromFile(F("ca.pfx"), Password).ExportCertificatePem());
+        Assert.Equal(0, Ccu("merge", "-i", F("roots.pem"), "-o", F("roots2.pem")));
+        Assert.Equal(ReadPem("roots.pem").Select(x => x.Thumbprint), ReadPem("roots2.pem").Select(x => x.Thumbprint));
+
         Assert.Equal(-100, Ccu("merge", "-i", F("a.pem"), "-i", F("missing.pem"), "-o", F("none.pem")));
         Assert.False(File.Exists(F("none.pem")));
     }
@@ -190,6 +214,12 @@ public class CertificateJobTests : CcuTestBase
         Assert.Equal(0, Ccu("list", "algorithms", "--output", "json"));
         Assert.Contains("AES_256-CFB", Output);
         Assert.Equal(0, Ccu("list"));
+
+        // A factory the caller hands in stays usable after the commands and the output are done.
+        using var factory = new LoggerFactory();
+        Assert.Equal(0, new CertManager(factory).Start(["list", "algorithms"]));
+        Assert.Equal(0, new CertManager(factory).Start(["list", "algorithms", "--output", "json"]));
+        factory.CreateLogger("after");
     }
 
     [Fact]

@@ -8,7 +8,7 @@ using Xunit;
 namespace Security.Tests;
 
 /// <summary>
-/// The rules the jobs rest on: chain order, output type, unique export names.
+/// The rules the jobs rest on: chain order, output type, unique export names, common names.
 /// </summary>
 public class CertificateRuleTests : CcuTestBase
 {
@@ -47,5 +47,13 @@ public class CertificateRuleTests : CcuTestBase
         Assert.Equal(F("site.pem"), FileExtensions.CreateUniqueFileName(Dir, "site.pem"));
         File.WriteAllText(F("site.pem"), string.Empty);
         Assert.Equal(F("site_1.pem"), FileExtensions.CreateUniqueFileName(Dir, "*.site.pem"));
+        Assert.Equal(F("site_1.pem"), FileExtensions.CreateUniqueFileName(Dir, "site.pem", changeExt: false));
+    }
+
+    [Fact]
+    public void SubStringRangeFindsEndRightAfterStart()
+    {
+        Assert.Equal(string.Empty, "CN=,O=x".SubStringRange("CN=", ","));
+        Assert.Equal(string.Empty, "O=x,CN=".SubStringRange("CN=", ","));
     }
 }

@@ -69,6 +69,9 @@ public class StoreJobTests : CcuTestBase
 
             Assert.Equal(0, Ccu("win-store", "export", "-l", "CurrentUser", "-s", "My", "-t", cert.Thumbprint.ToLowerInvariant(), "-sf", "-o", "one.pfx", "-d", F("pfx")));
             Assert.Equal(cert.Thumbprint, X509CertificateLoader.LoadPkcs12CollectionFromFile(F("pfx/one.pfx"), null).Single().Thumbprint);
+
+            Assert.Equal(0, Ccu("win-store", "export", "-l", "CurrentUser", "-s", "My", "-n", Subject, "-sf", "-o", "two.pfx", "-d", F("pfx"), "-p", F("pwd"), "-a", "AES_256-CFB"));
+            Assert.True(X509CertificateLoader.LoadPkcs12CollectionFromFile(F("pfx/two.pfx"), Password).Single().HasPrivateKey);
         }
         finally
         {
@@ -76,6 +79,35 @@ public class StoreJobTests : CcuTestBase
         }
 
         Assert.Equal(-105, Ccu("win-store", "export", "-l", "CurrentUser", "-s", "My"));
+    }
+
+    [Fact]
+    public void ExportIntoSeparateFilesKeepsAnEarlierFailure()
+    {
+        // Two certificates of one name go in without keys; the one the store lists second then
+        // gets its key, so the first fails the key output and the second is exported.
+        SelfSigned("x.pem", $"CN={Subject}");
+        SelfSigned("y.pem", $"CN={Subject}");
+        var certs = new[] { "x.pem", "y.pem" }.ToDictionary(x => X509Certificate2.CreateFromPemFile(F(x)).Thumbprint);
+        foreach (var file in certs.Values)
+        {
+            File.WriteAllText(F("pub" + file), ReadPem(file)[0].ExportCertificatePem());
+            Assert.Equal(0, Ccu("win-store", "install", "-f", F("pub" + file), "-l", "CurrentUser", "-s", "My"));
+        }
+
+        using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+        store.Open(OpenFlags.ReadOnly);
+        var installed = store.Certificates.Where(x => certs.ContainsKey(x.Thumbprint)).ToList();
+        try
+        {
+            Assert.Equal(0, Ccu("win-store", "install", "-f", F(certs[installed[1].Thumbprint]), "-l", "CurrentUser", "-s", "My"));
+            Assert.Equal(-110, Ccu("win-store", "export", "-l", "CurrentUser", "-s", "My", "-n", Subject, "-ok", F("k.key"), "-d", F("exp")));
+            Assert.Single(Directory.GetFiles(F("exp")));
+        }
+        finally
+        {
+            installed.ForEach(x => RemoveFromStore(x, StoreName.My));
+        }
     }
 
     [Fact]

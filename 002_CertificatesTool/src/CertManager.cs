@@ -198,7 +198,7 @@ namespace CertificatesTool
 
         public ILoggerFactory CreateLoggerFactory(LogLevel logLevel)
         {
-            return LoggerFactory ?? Microsoft.Extensions.Logging.LoggerFactory.Create(builder =>
+            return LoggerFactory != null ? new SharedLoggerFactory(LoggerFactory) : Microsoft.Extensions.Logging.LoggerFactory.Create(builder =>
                      {
                          var x = builder.AddSerilog(dispose: true);
 

@@ -81,7 +81,7 @@ namespace CertificatesTool
         /// Returns an event ID for CCU tool.
         /// </summary>
         /// <remarks>This is typically used to identify events comming from main program.</remarks>
-        public static readonly EventId CertManager = new EventId(100, nameof(CertManager));
+        public static readonly EventId CertManager = new EventId(101, nameof(CertManager));
 
         /// <summary>
         /// Returns an event ID for self signing of a certificate.

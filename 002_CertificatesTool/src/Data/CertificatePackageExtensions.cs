@@ -110,11 +110,11 @@ namespace CertificatesTool.Data
             var firstCert = certTable.FirstOrDefault(x => x.Value.IsReferencedFromIndex == -1);
 
             // When every node is referenced, e.g. a lone self-signed certificate after
-            // de-duplication, the start is the node that both references and is referenced by
-            // itself; Single throws if there is not exactly one.
+            // de-duplication, the start is the first node that both references and is referenced
+            // by itself; a bundle of self-signed roots has several such nodes.
             if (!certTable.Where(x => x.Value.IsReferencedFromIndex == -1).Any())
             {
-                firstCert = certTable.Single(x => x.Value.IsReferencedFromIndex == x.Value.IsReferencingToIndex);
+                firstCert = certTable.First(x => x.Value.IsReferencedFromIndex == x.Value.IsReferencingToIndex);
             }
 
             // The leaf is the certificate nobody names as issuer; for A issued by B issued by
@@ -134,6 +134,9 @@ namespace CertificatesTool.Data
                     currNode = next;
                 }
             }
+
+            // Certificates outside the chain, such as the other roots of a bundle, follow it.
+            ordererChain.AddRange(certTable.Values.Select(x => x.Certificate).Except(ordererChain));
 
             return new BChainCollection(ordererChain);
         }

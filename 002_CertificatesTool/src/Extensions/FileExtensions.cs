@@ -39,11 +39,11 @@ namespace CertificatesTool.Extensions
 
         public static string CreateUniqueFileName(string path, string file, string ext, bool changeExt = true)
         {
-            file = Path.GetFileNameWithoutExtension(file);
-
-            // With changeExt false, the extension comes from the name after its last extension was
-            // already removed, so "a.b.pem" gives "b".
+            // With changeExt false, the extension comes from the given name, so "a.b.pem" gives
+            // "pem".
             ext = changeExt ? ext : Path.GetExtension(file).TrimStart('.');
+
+            file = Path.GetFileNameWithoutExtension(file);
 
             // Leading "*" and "." are trimmed so wildcard names do not produce hidden or empty
             // names.

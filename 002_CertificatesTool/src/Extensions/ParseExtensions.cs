@@ -62,7 +62,7 @@ public static class ParseExtensions
         }
 
         startIndex += startWith.Length;
-        var endIndex = value.IndexOf(endWith, startIndex + 1);
+        var endIndex = value.IndexOf(endWith, startIndex);
         if (endIndex >= 0)
         {
             endIndex -= startIndex;

@@ -35,7 +35,7 @@ public static class X509Certificate2Extensions
 
     private static string GetCN(string subject)
     {
-        subject = subject.Replace(" ", "");
+        subject = subject.Replace(", ", ",");
         var subName = subject.SubStringRange("CN=", ",");
         if (!string.IsNullOrEmpty(subName))
         {

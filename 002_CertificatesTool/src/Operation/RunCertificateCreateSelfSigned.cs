@@ -138,7 +138,7 @@ namespace CertificatesTool.Operation
                 Log.LogDebug(EventId, "Parsing extended key usage [eusage={eusage}]", eKeyUsagesStr);
                 if (!eKeyUsagesStr.TryParseEnumInt32FlagsList(ref extendedKeyUsage))
                 {
-                    Log.LogError(EventId, "Parsing extended key usages failed [eusages={eusages}]", extendedKeyUsage);
+                    Log.LogError(EventId, "Parsing extended key usages failed [eusages={eusages}]", eKeyUsagesStr);
                     return WellKnownExitCodes.InputParametersMismatch;
                 }
 

@@ -40,6 +40,14 @@ namespace CertificatesTool.Operation
         private static readonly string PrefixUri = "URI:".Trim(':').ToLowerInvariant();
         private static readonly string PrefixUrl = "URL:".Trim(':').ToLowerInvariant();
 
+        private static readonly Dictionary<int, string> AlterNamePrefixByTag = new()
+        {
+            [Org.BouncyCastle.Asn1.X509.GeneralName.DnsName] = PrefixDN,
+            [Org.BouncyCastle.Asn1.X509.GeneralName.IPAddress] = PrefixIP,
+            [Org.BouncyCastle.Asn1.X509.GeneralName.Rfc822Name] = PrefixEmail,
+            [Org.BouncyCastle.Asn1.X509.GeneralName.UniformResourceIdentifier] = PrefixUri,
+        };
+
         private static readonly string PrefixesUnion = $"{PrefixDN}|{PrefixIP}|{PrefixEmail}|{PrefixEmail2}|{PrefixUri}|{PrefixUrl}";
         private static readonly string AlterNamesPrefixesRegexPattern = "^(" + PrefixesUnion + @")\d*:.*$";
 
@@ -71,14 +79,15 @@ namespace CertificatesTool.Operation
 
             X509Certificate2 winCert = null;
             X509Certificate bCert = null;
+            Data.BChainCollection chain = null;
             AsymmetricCipherKeyPair pair = null;
 
-            // The certificate outputs are discarded, so winCert and bCert stay null here and only
-            // the key pair from the file is used.
+            // The key pair and the first certificate of the file are used; the certificate gives
+            // the subject and alternative names when they are not given.
             if (!String.IsNullOrEmpty(inFile)
                 && !inFile.TryGetAnyCert(
                     privateKeyPasswordFinder,
-                    out _, 
+                    out chain, 
                     out _, // there's no point in checking CSR; CSR is readonly file and we're creating it
                     out pair))
             {
@@ -87,6 +96,8 @@ namespace CertificatesTool.Operation
                              inFile);
                 return WellKnownExitCodes.FileNotFoundOrMismatch;
             }
+
+            bCert = chain?.FirstOrDefault();
 
             // Reached only when winCert is set; it then supplies the private key when the file
             // held no key pair.
@@ -164,7 +175,10 @@ namespace CertificatesTool.Operation
                 {
                     // Names copied from a certificate skip the prefix check below, since
                     // alternateNames stays null on this path.
-                    request.AlternativeNames = X509ExtensionUtilities.GetSubjectAlternativeNames(bCert).OfType<string>().Select(x => x.TrimSpaceAndQuotes()).ToArray();
+                    // Each name gets the prefix of its kind; kinds with no prefix are skipped.
+                    request.AlternativeNames = _E.BouncyCertificateExtensions.GetAlternativeNamesAsGeneralNames(bCert)
+                        .Where(x => AlterNamePrefixByTag.ContainsKey(x.TagNo))
+                        .Select(x => $"{AlterNamePrefixByTag[x.TagNo]}:{_E.BouncyCertificateExtensions.ToStringByGeneralName(x)}").ToArray();
                 }
             }
 
@@ -217,12 +231,14 @@ namespace CertificatesTool.Operation
             Log.LogDebug(EventId, "Generating CSR");
 
             Pkcs10CertificationRequest csr = null;
+            ArgumentException error = null;
             try
             {
                 csr = _CG.CertificateUtils.CreateCSR(request, pair);
             }
             catch (ArgumentException ex)
             {
+                error = ex;
                 if (ex.ParamName == "tag")
                 {
                     if (!ValidateAlterNamesPrefixes(alternateNames, true, out exitCode))
@@ -234,7 +250,7 @@ namespace CertificatesTool.Operation
 
             if (csr == null)
             {
-                Log.LogError(EventId, "Generating CSR failed.");
+                Log.LogError(EventId, error, "Generating CSR failed.");
                 return WellKnownExitCodes.CertificateGenerationFailed;
             }
 

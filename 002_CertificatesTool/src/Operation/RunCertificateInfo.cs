@@ -156,14 +156,14 @@ namespace CertificatesTool.Operation
 
             Log.LogDebug(EventId, "Parsing windows StoreName & StoreLocation [sn={storename}, sl={storelocation}]", storeNameStr, storeLocationStr);
 
-            if (!Enum.TryParse(storeNameStr, ignoreCase: true, out StoreName storeName))
+            if (!Enum.TryParse(storeNameStr, ignoreCase: true, out StoreName storeName) || !Enum.IsDefined(storeName))
             {
                 exitCode = WellKnownExitCodes.ParseError;
                 Log.LogError(EventId, "Parsing windows StoreName failed [sn={storename}, code={exitCode}]", storeNameStr, exitCode);
                 return exitCode;
             }
 
-            if (!Enum.TryParse(storeLocationStr, ignoreCase: true, out StoreLocation storeLocation))
+            if (!Enum.TryParse(storeLocationStr, ignoreCase: true, out StoreLocation storeLocation) || !Enum.IsDefined(storeLocation))
             {
                 exitCode = WellKnownExitCodes.ParseError;
                 Log.LogError(EventId, "Parsing windows StoreLocation failed [sl={storelocation}, code={exitCode}]", storeLocationStr, exitCode);

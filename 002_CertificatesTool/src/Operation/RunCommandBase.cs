@@ -129,8 +129,8 @@ public abstract class RunCommandBase : IDisposable
     /// <summary>
     /// NotBefore defaults to today's local date at midnight and Days defaults to 90, so with no
     /// arguments the period runs from today 00:00 to 00:00 ninety days later. A NotAfter value
-    /// replaces the Days result. Only a NotBefore parse error, or a NotAfter error when Days also
-    /// failed, returns false.
+    /// replaces the Days result. A NotBefore parse error, a Days error with no NotAfter, or a
+    /// NotAfter error when Days also failed, returns false.
     /// </summary>
     protected bool TryParseCertificateSettings(CertificateSettings settings, out int exitCode) {
         exitCode = 0;
@@ -151,6 +151,9 @@ public abstract class RunCommandBase : IDisposable
 
             settings.Expiration = settings.StartDate.AddDays(testInt);
             isPeriodRequired = true;
+        }
+        else if (string.IsNullOrEmpty(settings.NotAfter)) {
+            return false;
         }
         Log.LogDebug(EventId, "Parsing not after [arg='{notAfter}']", settings.NotAfter);
         // An empty NotAfter falls back to the Expiration just computed, so Days is kept. A bad
@@ -939,7 +942,7 @@ public abstract class RunCommandBase : IDisposable
         // For a non-RSA key the cast yields null, and modulus and exponent are logged as empty.
         RsaKeyParameters rsaPublicKey = keyPair.Public as RsaKeyParameters;
         Log.LogInformation(EventId, "Key");
-        Log.LogInformation(EventId, "Public key-Modulus: {modulus}", rsaPublicKey?.Modulus.IntValue);
+        Log.LogInformation(EventId, "Public key-Modulus: {modulus}", rsaPublicKey?.Modulus);
         Log.LogInformation(EventId, "Public key-Exponent: {exponent}", rsaPublicKey?.Exponent.IntValue);
         Log.LogInformation(EventId, "Public key: {publicKey}", keyPair.Public.ToString());
     }

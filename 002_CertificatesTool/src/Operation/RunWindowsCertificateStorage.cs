@@ -46,9 +46,9 @@ namespace CertificatesTool.Operation
 
             Log.LogDebug(EventId, "Parsing windows StoreName & StoreLocation [sn={storename}; sl={storelocation}]", storeNameStr, storeLocationStr);
 
-            // Parsing ignores case, so "my" and "My" both select StoreName.My; numeric strings
-            // also parse under Enum.TryParse.
-            if (!Enum.TryParse(storeNameStr, ignoreCase: true, out StoreName storeName))
+            // Parsing ignores case, so "my" and "My" both select StoreName.My; a numeric string
+            // must be the value of a defined member.
+            if (!Enum.TryParse(storeNameStr, ignoreCase: true, out StoreName storeName) || !Enum.IsDefined(storeName))
             {
                 exitCode = -101;
 
@@ -57,7 +57,7 @@ namespace CertificatesTool.Operation
                 return exitCode;
             }
 
-            if (!Enum.TryParse(storeLocationStr, ignoreCase: true, out StoreLocation storeLocation))
+            if (!Enum.TryParse(storeLocationStr, ignoreCase: true, out StoreLocation storeLocation) || !Enum.IsDefined(storeLocation))
             {
                 exitCode = -101;
 

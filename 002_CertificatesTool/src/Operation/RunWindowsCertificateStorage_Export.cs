@@ -65,7 +65,7 @@ namespace CertificatesTool.Operation
 
             Log.LogDebug(EventId, "Parsing windows StoreName & StoreLocation [sn={storename}, sl={storelocation}]", storeNameStr, storeLocationStr);
 
-            if (!Enum.TryParse(storeNameStr, ignoreCase: true, out StoreName storeName))
+            if (!Enum.TryParse(storeNameStr, ignoreCase: true, out StoreName storeName) || !Enum.IsDefined(storeName))
             {
                 exitCode = -101;
 
@@ -74,7 +74,7 @@ namespace CertificatesTool.Operation
                 return exitCode;
             }
 
-            if (!Enum.TryParse(storeLocationStr, ignoreCase: true, out StoreLocation storeLocation))
+            if (!Enum.TryParse(storeLocationStr, ignoreCase: true, out StoreLocation storeLocation) || !Enum.IsDefined(storeLocation))
             {
                 exitCode = -101;
 
@@ -183,7 +183,7 @@ namespace CertificatesTool.Operation
                             collection.Add(cert.IsPfxExportable() ? cert : X509Certificate2.CreateFromPem(cert.ExportCertificatePem()));
                         }
 
-                        File.WriteAllBytes(file, collection.Export(X509ContentType.Pfx));
+                        File.WriteAllBytes(file, collection.Export(X509ContentType.Pfx, outPackage.Password.GetPasswordAsString()));
                         break;
                     }
 
@@ -220,12 +220,15 @@ namespace CertificatesTool.Operation
                         Expectation = outPackage.Expectation
                     };
 
-                    // The result is overwritten on each pass, so the return value reflects the
-                    // last certificate unless a later exception sets -108.
-                    result = ExportCert(cert, dir, oPackage);
-                    if (result == 0)
+                    // The first failure is kept, so a later success does not hide it.
+                    var certResult = ExportCert(cert, dir, oPackage);
+                    if (certResult == 0)
                     {
                         exportedCount++;
+                    }
+                    else if (result == 0)
+                    {
+                        result = certResult;
                     }
                 }
                 catch (Exception ex)

@@ -40,7 +40,7 @@ namespace CertificatesTool.Operation
 
             Log.LogDebug(EventId, "Parsing windows StoreName & StoreLocation [sn={storename}, sl={storelocation}]", storeNameStr, storeLocationStr);
 
-            if (!Enum.TryParse(storeNameStr, ignoreCase: true, out StoreName storeName))
+            if (!Enum.TryParse(storeNameStr, ignoreCase: true, out StoreName storeName) || !Enum.IsDefined(storeName))
             {
                 exitCode = -101;
 
@@ -49,7 +49,7 @@ namespace CertificatesTool.Operation
                 return exitCode;
             }
 
-            if (!Enum.TryParse(storeLocationStr, ignoreCase: true, out StoreLocation storeLocation))
+            if (!Enum.TryParse(storeLocationStr, ignoreCase: true, out StoreLocation storeLocation) || !Enum.IsDefined(storeLocation))
             {
                 exitCode = -101;
 

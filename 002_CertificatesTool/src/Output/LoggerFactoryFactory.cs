@@ -36,9 +36,9 @@ namespace CertificatesTool.Output
 
             var factory = LoggerFactory;
 
-            // An injected factory always wins over the log level and is returned as is, so it is
-            // shared, not owned by the caller.
-            return factory != null ? factory :
+            // An injected factory always wins over the log level. It is shared, not owned by the
+            // caller, so it is handed out behind a wrapper whose Dispose leaves it open.
+            return factory != null ? new SharedLoggerFactory(factory) :
                Microsoft.Extensions.Logging.LoggerFactory.Create(builder =>
                {
                    var x = builder.AddSerilog(dispose: true);
@@ -49,6 +49,20 @@ namespace CertificatesTool.Output
                                 .AddFilter<SerilogLoggerProvider>(typeof(CertificatesTool.CertManager).Namespace, logLevel)
                                 .AddFilter<SerilogLoggerProvider>("Certificates", logLevel);
                });
+        }
+    }
+
+    /// <summary>
+    /// Creates loggers from a factory the caller owns; disposing it does not dispose that factory.
+    /// </summary>
+    public class SharedLoggerFactory(ILoggerFactory loggerFactory) : ILoggerFactory
+    {
+        public void AddProvider(ILoggerProvider provider) => loggerFactory.AddProvider(provider);
+
+        public Microsoft.Extensions.Logging.ILogger CreateLogger(string categoryName) => loggerFactory.CreateLogger(categoryName);
+
+        public void Dispose()
+        {
         }
     }
 

@@ -100,6 +100,13 @@ namespace CertificatesTool.Data.Response
                 IsSelfSigned = isSelfSigned,
                 IsCa = isCa,
                 Certificate = cert,
+                NotAfter = cert.NotAfter,
+                NotBefore = cert.NotBefore,
+                Subject = cert.Subject,
+                Issuer = cert.Issuer,
+                Thumbprint = cert.Thumbprint,
+                RawData = System.Convert.ToBase64String(cert.RawData),
+                SerialNumber = cert.SerialNumber,
                 AlternativeSubjectName = cert.GetAlternativeNames().Select(x => new X509GeneralNameJson(string.Empty, x)).ToList(),
             };
             return result;
