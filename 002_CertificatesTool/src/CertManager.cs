@@ -189,7 +189,7 @@ namespace CertificatesTool
             cmdApp.OnExecute(() =>
             {
                 cmdApp.ShowHelp();
-                return 0;
+                return WellKnownExitCodes.Success;
             });
 
             return ctx;

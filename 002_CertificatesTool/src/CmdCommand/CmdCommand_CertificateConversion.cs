@@ -111,7 +111,7 @@ namespace CertificatesTool.CmdCommand
                         cmdApp.ShowHelp(CommandName);
                         // Nonzero exit code for missing required options, separate from whatever
                         // the conversion returns.
-                        return -105;
+                        return WellKnownExitCodes.InputParametersMismatch;
                     }
 
                 });

@@ -74,7 +74,7 @@ namespace CertificatesTool.CmdCommand
 				cmdApp.ShowHelp(CommandName);
 				// -105 is the exit code this tool returns when required options are missing and
 				// help was shown instead.
-				return -105;
+				return WellKnownExitCodes.InputParametersMismatch;
 			});
 
 			return this;

@@ -67,7 +67,7 @@ namespace CertificatesTool.CmdCommand
 				}
 
 				cmdApp.ShowHelp(CommandName);
-				return -105;
+				return WellKnownExitCodes.InputParametersMismatch;
 			});
 
 			return this;

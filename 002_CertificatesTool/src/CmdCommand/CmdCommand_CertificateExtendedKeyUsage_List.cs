@@ -25,7 +25,7 @@ namespace CertificatesTool.CmdCommand
 
 				ConfigureCommonOptions(cfg);
 			}, ThrowOnError).OnExecute(() => {
-				// Help is checked before CommonCommandsExecute, so --help returns NO_ERROR without
+				// Help is checked before CommonCommandsExecute, so --help returns Success without
 				// building a logger or running the listing.
 				if (Help!.HasValue())
 				{

@@ -25,7 +25,7 @@ namespace CertificatesTool.CmdCommand
 
 				ConfigureCommonOptions(cfg);
 			}, ThrowOnError).OnExecute(() => {
-				// Help short-circuits before the common options run and returns NO_ERROR instead
+				// Help short-circuits before the common options run and returns Success instead
 				// of the -105 used by commands with required inputs.
 				if (Help!.HasValue())
 				{

@@ -66,7 +66,7 @@ namespace CertificatesTool.CmdCommand
 				}
 
 				cmdApp.ShowHelp(CommandName);
-				return -105;
+				return WellKnownExitCodes.InputParametersMismatch;
 			});
 
 			// The key-usage listings are nested under "info" as well as "list". These instances do

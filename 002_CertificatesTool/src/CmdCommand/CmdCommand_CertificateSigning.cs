@@ -111,7 +111,7 @@ namespace CertificatesTool.CmdCommand
 				}
 
 				cmdApp.ShowHelp(CommandName);
-				return -105;
+				return WellKnownExitCodes.InputParametersMismatch;
 			});
 
 			return this;

@@ -5,7 +5,7 @@ namespace CertificatesTool.CmdCommand
 {
 	/// <summary>
 	/// Parent "verify" command with no behaviour of its own. Run alone, it shows help and returns
-	/// NO_ERROR.
+	/// Success.
 	/// </summary>
 	public class CmdCommand_CertificateVerify : CmdCommandBase
 	{

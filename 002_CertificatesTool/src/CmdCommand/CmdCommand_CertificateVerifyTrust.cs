@@ -54,7 +54,7 @@ namespace CertificatesTool.CmdCommand
 				}
 
 				cmdApp.ShowHelp(CommandName);
-				return -105;
+				return WellKnownExitCodes.InputParametersMismatch;
 			});
 
 			return this;

@@ -5,7 +5,7 @@ namespace CertificatesTool.CmdCommand
 {
 	/// <summary>
 	/// Parent "list" command that only groups the enumeration subcommands. Run alone, it shows help
-	/// and returns NO_ERROR.
+	/// and returns Success.
 	/// </summary>
 	public class CmdCommand_List : CmdCommandBase
 	{

@@ -60,7 +60,7 @@ public class CmdCommand_Merge : CmdCommandBase
                     cmdApp.ShowHelp(CommandName);
                     // -105 is the exit code every subcommand here uses for missing required
                     // options.
-                    return -105;
+                    return WellKnownExitCodes.InputParametersMismatch;
                 });
 
         return this;

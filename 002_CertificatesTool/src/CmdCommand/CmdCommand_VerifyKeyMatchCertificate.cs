@@ -94,7 +94,7 @@ public class CmdCommand_VerifyKeyMatchCertificate : CmdCommandBase
                }
 
                cmdApp.ShowHelp(CommandName);
-               return -105;
+               return WellKnownExitCodes.InputParametersMismatch;
            });
 
         return this;

@@ -41,7 +41,7 @@ public class CmdCommand_WindowsCertificateStore : CmdCommandBase
             () =>
             {
                 cmdApp.ShowHelp(CommandName);
-                return 0;
+                return WellKnownExitCodes.Success;
             });
 
         // Each child is kept in a field after it is configured, which holds a reference to every

@@ -151,7 +151,7 @@ public class CmdCommand_WindowsCertificateStore_Export : CmdCommandBase
                 }
 
                 cmdApp.ShowHelp(CommandName);
-                return -105;
+                return WellKnownExitCodes.InputParametersMismatch;
             });
 
         return this;

@@ -66,7 +66,7 @@ public class CmdCommand_WindowsCertificateStore_Export_List : CmdCommandBase
                     }
 
                     cmdApp.ShowHelp(CommandName);
-                    return -105;
+                    return WellKnownExitCodes.InputParametersMismatch;
                 });
 
         return this;

@@ -83,7 +83,7 @@ public class CmdCommand_WindowsCertificateStore_Info : CmdCommandBase
                     }
 
                     cmdApp.ShowHelp(CommandName);
-                    return -105;
+                    return WellKnownExitCodes.InputParametersMismatch;
                 });
 
         return this;

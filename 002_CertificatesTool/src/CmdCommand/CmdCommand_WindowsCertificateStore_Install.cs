@@ -60,7 +60,7 @@ public class CmdCommand_WindowsCertificateStore_Install : CmdCommandBase
                     if (!_inCrt.HasValue() && !_location.HasValue() && !_store.HasValue())
                     {
                         cmdApp.ShowHelp(CommandName);
-                        return -105;
+                        return WellKnownExitCodes.InputParametersMismatch;
                     }
 
                     // The explicit help check comes before CommonCommandsExecute, so a help
@@ -68,7 +68,7 @@ public class CmdCommand_WindowsCertificateStore_Install : CmdCommandBase
                     if (Help.HasValue())
                     {
                         cmdApp.ShowHelp(CommandName);
-                        return 0;
+                        return WellKnownExitCodes.Success;
                     }
 
                     CommonCommandsExecute();
@@ -131,7 +131,7 @@ public class CmdCommand_WindowsCertificateStore_Location_List : CmdCommandBase
                        if (Help.HasValue())
                        {
                            cmdApp.ShowHelp(CommandName);
-                           return 0;
+                           return WellKnownExitCodes.Success;
                        }
 
                        CommonCommandsExecute();
@@ -176,7 +176,7 @@ public class CmdCommand_WindowsCertificateStore_StoreNames_List : CmdCommandBase
                        if (Help.HasValue())
                        {
                            cmdApp.ShowHelp(CommandName);
-                           return 0;
+                           return WellKnownExitCodes.Success;
                        }
 
                        CommonCommandsExecute();

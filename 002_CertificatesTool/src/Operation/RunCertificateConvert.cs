@@ -43,7 +43,7 @@ namespace CertificatesTool.Operation
                 return exitCode;
             }
 
-            exitCode = 0;
+            exitCode = WellKnownExitCodes.Success;
 
             Log.LogInformation(EventId, "Conversion completed.");
 

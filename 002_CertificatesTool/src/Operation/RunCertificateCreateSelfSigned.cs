@@ -181,7 +181,7 @@ namespace CertificatesTool.Operation
             // Publishes the result to the context so the JSON response can include it.
             UpdateContextInfo(commandLineContext, package);
 
-            return 0;
+            return WellKnownExitCodes.Success;
         }
 
 

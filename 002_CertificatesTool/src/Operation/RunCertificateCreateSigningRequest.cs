@@ -55,7 +55,7 @@ namespace CertificatesTool.Operation
 
         /// <summary>
         /// Builds a CSR from the key pair in the input file, with the subject, alternative names
-        /// and usages taken from arguments. Returns an ExitCode value; the CSR is written to the
+        /// and usages taken from arguments. Returns a WellKnownExitCodes value; the CSR is written to the
         /// file only on success.
         /// </summary>
         public int RunAndReturnExitCode(
@@ -332,7 +332,7 @@ namespace CertificatesTool.Operation
 
         /// <summary>
         /// True only when every name, after lower-casing, matches an allowed prefix. With
-        /// invokeFail the error is logged and ARGUMENT_EXCEPTION set even on success, so the caller
+        /// invokeFail the error is logged and InputParametersMismatch set even on success, so the caller
         /// must test the exit code as well as the result.
         /// </summary>
         private bool ValidateAlterNamesPrefixes(string[] alterNames, bool invokeFail, out int exitCode)

@@ -136,7 +136,7 @@ namespace CertificatesTool.Operation
         /// <summary>
         /// Shows every certificate in the given Windows store whose friendly name or common name
         /// equals name and whose thumbprint equals thumb, each filter applied only when given.
-        /// Returns the first error code met, or SUCCESS.
+        /// Returns the first error code met, or Success.
         /// </summary>
         public int InfoAndReturnExitCode(
             string storeNameStr, string storeLocationStr, 

@@ -77,9 +77,9 @@ public abstract class RunCommandBase : IDisposable
     /// generation, -108 save, -109 overwrite, -110 conversion.
     /// </summary>
     protected bool ValidateRequiredParameter(string value, string paramName, out int exitCode) {
-        exitCode = 0;
+        exitCode = WellKnownExitCodes.Success;
         if (string.IsNullOrEmpty(value)) {
-            exitCode = -102;
+            exitCode = WellKnownExitCodes.MissingRequiredParameter;
             Log.LogError(EventId, "Missing required parameter '{param}' [code={exitCode}]", paramName, exitCode);
             return false;
         }
@@ -87,7 +87,7 @@ public abstract class RunCommandBase : IDisposable
     }
 
     protected bool VerifyNotOverwriteFile(string fileName, string parameter, out int exitCode) {
-        exitCode = 0;
+        exitCode = WellKnownExitCodes.Success;
         if (string.IsNullOrEmpty(fileName))
         {
             // An empty name throws instead of returning an exit code. Callers validate the name
@@ -97,7 +97,7 @@ public abstract class RunCommandBase : IDisposable
 
         if (File.Exists(fileName))
         {
-            exitCode = -109;
+            exitCode = WellKnownExitCodes.FileOverwriteError;
             Log.LogError(EventId, "Target file has been already existed (overwrite error) for parameter '{param}' [code={exitCode}, file={file}]", parameter, exitCode, fileName);
             return false;
         }
@@ -105,10 +105,10 @@ public abstract class RunCommandBase : IDisposable
     }
 
     protected bool ValidateAtLeastOneIsRequired(string value1, string value2, string nameOfValue1, string nameOfValue2, out int exitCode) {
-        exitCode = 0;
+        exitCode = WellKnownExitCodes.Success;
         if (string.IsNullOrEmpty(value1) && string.IsNullOrEmpty(value2))
         {
-            exitCode = -102;
+            exitCode = WellKnownExitCodes.MissingRequiredParameter;
             Log.LogError(EventId, "At least one of the arguments is required '{param1}', '{param2}' [code={exitCode}]", nameOfValue1, nameOfValue2, exitCode);
             return false;
         }
@@ -116,10 +116,10 @@ public abstract class RunCommandBase : IDisposable
     }
 
     protected bool VerifyFileExistance(string file, string paramName, out int exitCode) {
-        exitCode = 0;
+        exitCode = WellKnownExitCodes.Success;
         if (!File.Exists(file))
         {
-            exitCode = -100;
+            exitCode = WellKnownExitCodes.FileNotFoundOrMismatch;
             Log.LogError(EventId, "Requested file not found [file='{file}', param='{param}']", file, paramName);
             return false;
         }
@@ -133,7 +133,7 @@ public abstract class RunCommandBase : IDisposable
     /// NotAfter error when Days also failed, returns false.
     /// </summary>
     protected bool TryParseCertificateSettings(CertificateSettings settings, out int exitCode) {
-        exitCode = 0;
+        exitCode = WellKnownExitCodes.Success;
         bool isPeriodRequired = false;
         DateTime test;
 
@@ -192,7 +192,7 @@ public abstract class RunCommandBase : IDisposable
     }
 
     private bool ParseAndValidateDateTime(string valueStr, string paramName, DateTime defaultValue, out DateTime parsedValue, out int exitCode) {
-        exitCode = 0;
+        exitCode = WellKnownExitCodes.Success;
         // A null or empty value is not an error: the default is returned with exit code 0.
         if (string.IsNullOrEmpty(valueStr))
         {
@@ -205,13 +205,13 @@ public abstract class RunCommandBase : IDisposable
             return true;
         else
             Log.LogError(EventId, "Parse error for option [option='{paramName}', text='{arg}']", paramName, valueStr);
-        exitCode = -105;
+        exitCode = WellKnownExitCodes.InputParametersMismatch;
         return false;
     }
 
 
     private bool ParseAndValidateInt(string valueStr, string paramName, int defaultValue, out int parsedValue, out int exitCode) {
-        exitCode = 0;
+        exitCode = WellKnownExitCodes.Success;
         if (string.IsNullOrEmpty(valueStr))
         {
             parsedValue = defaultValue;
@@ -222,12 +222,12 @@ public abstract class RunCommandBase : IDisposable
         else
             Log.LogError(EventId, "Parse error for option [option='{paramName}, text='{arg}']", paramName, valueStr);
 
-        exitCode = -105;
+        exitCode = WellKnownExitCodes.InputParametersMismatch;
         return false;
     }
 
     public bool EnsureExpectedFormat(CertificatePairPackage package, out int exitCode) {
-        exitCode = 0;
+        exitCode = WellKnownExitCodes.Success;
         string file = package.MainFileName;
         string paramName = package.MainFileCmdParameterName;
         try
@@ -326,7 +326,7 @@ public abstract class RunCommandBase : IDisposable
         //
         if (package.IsLoaded)
         {
-            exitCode = 0;
+            exitCode = WellKnownExitCodes.Success;
             return true;
         }
 
@@ -388,7 +388,7 @@ public abstract class RunCommandBase : IDisposable
     }
 
     public bool EnsureExpectedOutput(CertificatePairPackage package, out int exitCode) { 
-        exitCode = 0;
+        exitCode = WellKnownExitCodes.Success;
         if (package.IsOutput()) {
             package.HasMainFile = !string.IsNullOrEmpty(package.MainFileName);
             package.HasPrivateKeyFile = !string.IsNullOrEmpty(package.PrivateKeyFileName);
@@ -397,7 +397,7 @@ public abstract class RunCommandBase : IDisposable
     }
 
     public bool EnsureTargetCertificateType(CertificatePairPackage package, out int exitCode) {
-        exitCode = 0;
+        exitCode = WellKnownExitCodes.Success;
         if (!string.IsNullOrEmpty(package.Expectation.ExpectedOutputTypeStr)) {
             var parsee = package.Expectation.ExpectedOutputTypeStr.ToLowerInvariant();
             package.Expectation.ExpectedOutputTypeStr = new CultureInfo("en-Us").TextInfo.ToTitleCase(parsee).Trim('.');
@@ -451,7 +451,7 @@ public abstract class RunCommandBase : IDisposable
     }
 
     public bool EnsurePasswordAlgorithm(CertificatePairPackage package, out int exitCode) {
-        exitCode = 0;
+        exitCode = WellKnownExitCodes.Success;
         if (package.Expectation.IsInput)
         {
             throw new InvalidOperationException("Do not call the method on an input package");
@@ -515,7 +515,7 @@ public abstract class RunCommandBase : IDisposable
                 return false;
             }
         }
-        exitCode = 0;
+        exitCode = WellKnownExitCodes.Success;
         return true;
     }
 
@@ -525,7 +525,7 @@ public abstract class RunCommandBase : IDisposable
     /// </summary>
     public bool EnsureValidInRange(CertificatePairPackage package, DateTime from, DateTime to, out int exitCode) {
         bool verifyCert = package.BCertificate != null;
-        exitCode = 0;
+        exitCode = WellKnownExitCodes.Success;
         
         string file = package.MainFileName;
         string parameter = package.MainFileCmdParameterName;
@@ -533,7 +533,7 @@ public abstract class RunCommandBase : IDisposable
         if (verifyCert && !package.BCertificate.IsValidInRange(from, to))
         {
             Log.LogError(EventId, "Certificate is not valid in a specified range [file='{file}', parameter={param}, crt.Range={range}, required.Range={range}]", file, parameter, new { package.BCertificate.NotBefore, package.BCertificate.NotAfter }, new { from, to });
-            exitCode = -103;
+            exitCode = WellKnownExitCodes.CertificateVerificationError;
             return false;
         }
         return true;
@@ -544,10 +544,10 @@ public abstract class RunCommandBase : IDisposable
         if (from > to)
         {
             Log.LogError(EventId, "Validation exception: notAfter < notBefore [notBefore={notBefore}, notAfter={notAfter}]", from, to);
-            exitCode = -105;
+            exitCode = WellKnownExitCodes.InputParametersMismatch;
             return false;
         }
-        exitCode = 0;
+        exitCode = WellKnownExitCodes.Success;
         return true;
     }
 
@@ -555,10 +555,10 @@ public abstract class RunCommandBase : IDisposable
         // Fails with -105 without logging, so the caller must report the reason.
         if (!bCertificate.IsValidNow)
         {
-            exitCode = -105;
+            exitCode = WellKnownExitCodes.InputParametersMismatch;
             return false;
         }
-        exitCode = 0;
+        exitCode = WellKnownExitCodes.Success;
         return true;
     }
 
@@ -591,7 +591,7 @@ public abstract class RunCommandBase : IDisposable
             return false;
         }
 
-        exitCode = 0;
+        exitCode = WellKnownExitCodes.Success;
         return true;
     }
 
@@ -626,7 +626,7 @@ public abstract class RunCommandBase : IDisposable
 			return false;
 		}
         package.IsLoaded = true;
-		exitCode = 0;
+		exitCode = WellKnownExitCodes.Success;
         return true;
     }
 
@@ -732,36 +732,36 @@ public abstract class RunCommandBase : IDisposable
     protected int ErrorLoadingFailed(string file, string paramName, Exception ex = null) {
         
         Log.LogError(EventId, ex, "Opening file failed [file='{file}', parameter={param}]", file, paramName);
-        return -100;
+        return WellKnownExitCodes.FileNotFoundOrMismatch;
     }
 
     protected int ErrorVerification(string file, string paramName, string mesage, Exception ex = null) {
         Log.LogError(EventId, ex, "Verification of the object failed on {message} [file='{file}', parameter={param}]", mesage, file, paramName);
-        return -103;
+        return WellKnownExitCodes.CertificateVerificationError;
     }
 
 
     protected int ErrorUnappreciatedFormat(string file, string paramName) {
         Log.LogError(EventId, "The format of the source has not been in expected format [file='{file}', parameter={param}]", file, paramName);
-        return -104;
+        return WellKnownExitCodes.InvalidCertificateKind;
     }
     protected int ErrorConvert(string file, string paramName) {
         Log.LogError(EventId, "The convert the certificate failed [file='{file}', parameter={param}]", file, paramName);
-        return -110;
+        return WellKnownExitCodes.CertificateConvertingError;
     }
 
     protected int ErrorNotCACertificate(string file, string paramName) {
         Log.LogError(EventId, "The certificate has to be CA certificate [file='{file}', parameter={param}]", file, paramName);
-        return -106;
+        return WellKnownExitCodes.NoTrustedOrInvalidCACertificate;
     }
 
     protected int ErrorGenerateCertificate(Exception ex) {
         Log.LogError(EventId, ex, "Generation certificate by CSR failed");
-        return -107;
+        return WellKnownExitCodes.CertificateGenerationFailed;
     }
 
     public bool VerifyPackage(CertificatePairPackage package, CertificateSettings certificateSettings, out int exitCode) {
-        exitCode = 0;
+        exitCode = WellKnownExitCodes.Success;
         
         string paramName = package.MainFileCmdParameterName;
         string file = package.MainFileName;
@@ -894,11 +894,11 @@ public abstract class RunCommandBase : IDisposable
             // work names the file being written when the exception occurred, or null if none had
             // started.
             Log.LogError(EventId, ex, "Saving to the file failed [file='{file}', parameter={param}]", work, workParm);
-            exitCode = -108;
+            exitCode = WellKnownExitCodes.FileOperationError;
             return false;
         }
 
-        exitCode = 0;
+        exitCode = WellKnownExitCodes.Success;
         return true;
     }
 
@@ -906,12 +906,12 @@ public abstract class RunCommandBase : IDisposable
         if (!File.Exists(file))
         {
             Log.LogError(EventId, "Storing file failed - verification file not found [file='{file}', parameter={param}]", file, paramName);
-            exitCode = -100;
+            exitCode = WellKnownExitCodes.FileNotFoundOrMismatch;
             return false;
         }
 
         Log.LogInformation(EventId, "File stored successfuly [file='{file}']", file);
-        exitCode = 0;
+        exitCode = WellKnownExitCodes.Success;
         return true;
     }
 
@@ -1037,7 +1037,7 @@ public abstract class RunCommandBase : IDisposable
         {
             Log.LogInformation(EventId, "Job finished successfuly");
         }
-        return 0;
+        return WellKnownExitCodes.Success;
     }
 
 

@@ -50,7 +50,7 @@ namespace CertificatesTool.Operation
             // must be the value of a defined member.
             if (!Enum.TryParse(storeNameStr, ignoreCase: true, out StoreName storeName) || !Enum.IsDefined(storeName))
             {
-                exitCode = -101;
+                exitCode = WellKnownExitCodes.ParseError;
 
                 Log.LogError(EventId, "Parsing windows StoreName failed [sn={storename}; code={exitCode}]", storeNameStr, exitCode);
 
@@ -59,7 +59,7 @@ namespace CertificatesTool.Operation
 
             if (!Enum.TryParse(storeLocationStr, ignoreCase: true, out StoreLocation storeLocation) || !Enum.IsDefined(storeLocation))
             {
-                exitCode = -101;
+                exitCode = WellKnownExitCodes.ParseError;
 
                 Log.LogError(EventId, "Parsing windows StoreLocation failed [sl={storelocation}; code={exitCode}]", storeLocationStr, exitCode);
 
@@ -75,7 +75,7 @@ namespace CertificatesTool.Operation
 
             Log.LogInformation(EventId, "The certificate installed to the 'Windows Certificate Storage' [subject={subject}, store={store}, location={location}]",
                                          package.WinCertificate.Subject, storeName, storeLocation);
-            return 0;
+            return WellKnownExitCodes.Success;
         }
 
         public int RunListWindowStoreLocations(CommandLineContext commandLineContext)
@@ -93,7 +93,7 @@ namespace CertificatesTool.Operation
             }
 
             Log.LogInformation(EventId, storeLocationsStr);
-            return 0;
+            return WellKnownExitCodes.Success;
         }
 
         public int RunListWindowsStoreNames(CommandLineContext commandLineContext)
@@ -111,7 +111,7 @@ namespace CertificatesTool.Operation
 
             Log.LogInformation(EventId, storeNamesStr);
 
-            return 0;
+            return WellKnownExitCodes.Success;
         }
 
         /// <summary>

@@ -67,7 +67,7 @@ namespace CertificatesTool.Operation
 
             if (!Enum.TryParse(storeNameStr, ignoreCase: true, out StoreName storeName) || !Enum.IsDefined(storeName))
             {
-                exitCode = -101;
+                exitCode = WellKnownExitCodes.ParseError;
 
                 Log.LogError(EventId, "Parsing windows StoreName failed [sn={storename}, code={exitCode}]", storeNameStr, exitCode);
 
@@ -76,7 +76,7 @@ namespace CertificatesTool.Operation
 
             if (!Enum.TryParse(storeLocationStr, ignoreCase: true, out StoreLocation storeLocation) || !Enum.IsDefined(storeLocation))
             {
-                exitCode = -101;
+                exitCode = WellKnownExitCodes.ParseError;
 
                 Log.LogError(EventId, "Parsing windows StoreLocation failed [sl={storelocation}, code={exitCode}]", storeLocationStr, exitCode);
 
@@ -91,7 +91,7 @@ namespace CertificatesTool.Operation
             // success.
             if (ignoreExportErrors)
             {
-                exitCode = 0;
+                exitCode = WellKnownExitCodes.Success;
             }
 
             if (commandLineContext.FormatManager.IsJson)
@@ -198,7 +198,7 @@ namespace CertificatesTool.Operation
             // Counts every certificate passed in, and enumerates the sequence again.
             exportedCount += certs.Count();
 
-            return 0;
+            return WellKnownExitCodes.Success;
         }
 
         /// <summary>
@@ -207,7 +207,7 @@ namespace CertificatesTool.Operation
         /// </summary>
         private int ExportCertificatesIntoSeparateFiles(IEnumerable<X509Certificate2> certs, string dir, CertificatePairPackage outPackage, bool ignoreExportErrors, ref int exportedCount)
         {
-            var result = 0;
+            var result = WellKnownExitCodes.Success;
 
             foreach (var cert in certs)
             {
@@ -222,11 +222,11 @@ namespace CertificatesTool.Operation
 
                     // The first failure is kept, so a later success does not hide it.
                     var certResult = ExportCert(cert, dir, oPackage);
-                    if (certResult == 0)
+                    if (certResult == WellKnownExitCodes.Success)
                     {
                         exportedCount++;
                     }
-                    else if (result == 0)
+                    else if (result == WellKnownExitCodes.Success)
                     {
                         result = certResult;
                     }
@@ -237,7 +237,7 @@ namespace CertificatesTool.Operation
                     {
                         // With ignoreExportErrors the failure is only logged, and the loop
                         // continues either way.
-                        result = -108;
+                        result = WellKnownExitCodes.FileOperationError;
                     }
 
                     Log.LogError(EventId, ex, "Certificate export failed [cert='{name}']", cert.GetFriendlyNameOrCommonName());
@@ -292,7 +292,7 @@ namespace CertificatesTool.Operation
                 if (!Directory.CreateDirectory(dir).Exists)
                 {
                     Log.LogError(EventId, "Creating directory failed [dir='{dir}']", dir);
-                    return -108;
+                    return WellKnownExitCodes.FileOperationError;
                 }
             }
 
@@ -378,7 +378,7 @@ namespace CertificatesTool.Operation
             {
                 package.MainFileName = desiredFileName;
             }
-            return 0;
+            return WellKnownExitCodes.Success;
         }
 
         #endregion

@@ -42,7 +42,7 @@ namespace CertificatesTool.Operation
 
             if (!Enum.TryParse(storeNameStr, ignoreCase: true, out StoreName storeName) || !Enum.IsDefined(storeName))
             {
-                exitCode = -101;
+                exitCode = WellKnownExitCodes.ParseError;
 
                 Log.LogError(EventId, "Parsing windows StoreName failed [sn={storename}, code={exitCode}]", storeNameStr, exitCode);
 
@@ -51,7 +51,7 @@ namespace CertificatesTool.Operation
 
             if (!Enum.TryParse(storeLocationStr, ignoreCase: true, out StoreLocation storeLocation) || !Enum.IsDefined(storeLocation))
             {
-                exitCode = -101;
+                exitCode = WellKnownExitCodes.ParseError;
 
                 Log.LogError(EventId, "Parsing windows StoreLocation failed [sl={storelocation}, code={exitCode}]", storeLocationStr, exitCode);
 
@@ -83,7 +83,7 @@ namespace CertificatesTool.Operation
                     Name = !string.IsNullOrEmpty(cert.FriendlyName) ? cert.FriendlyName : cert.GetFriendlyNameOrCommonName()
                 });
             }
-            return 0;
+            return WellKnownExitCodes.Success;
         }
         #endregion
 
