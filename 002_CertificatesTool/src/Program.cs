@@ -25,7 +25,7 @@ namespace CertificatesTool
             Console.OutputEncoding = Encoding.UTF8;
             // The console sink uses the verbose minimum; the real level is set by the filters in
             // the logger factories built on this global logger.
-            Log.Logger = new LoggerConfiguration().MinimumLevel.Verbose().WriteTo.Console(LogEventLevel.Verbose, "[{Timestamp:HH:mm:ss}]{Message:lj}{NewLine}{Exception}").CreateLogger();
+            Log.Logger = new LoggerConfiguration().MinimumLevel.Verbose().WriteTo.Console(LogEventLevel.Verbose, KnownLogTemplates.Default).CreateLogger();
             if (Debugger.IsAttached)
             {
                 // Echoes the raw arguments only under a debugger, since they may include file

@@ -83,7 +83,7 @@ namespace CertificatesTool.CmdCommand
                 // Replaces the global Serilog logger with a template that has no timestamp or
                 // level, logging every level to the console.
                 Log.Logger = new LoggerConfiguration().MinimumLevel.Verbose()
-                .WriteTo.Console(LogEventLevel.Verbose, outputTemplate: "{Message:lj}{NewLine}{Exception}")
+                .WriteTo.Console(LogEventLevel.Verbose, outputTemplate: KnownLogTemplates.NoStamp)
                 .CreateLogger();
             }
         }
