@@ -34,9 +34,7 @@ namespace CertificatesTool
 
         public ILoggerFactory LoggerFactory { get; }
 
-        public int
-            
-            Start(string[] args, CommandLineApplication cmdApp = null)
+        public int Start(string[] args, CommandLineApplication cmdApp = null)
         {
             int exitCode;
             try
@@ -200,7 +198,7 @@ namespace CertificatesTool
         {
             return LoggerFactory != null ? new SharedLoggerFactory(LoggerFactory) : Microsoft.Extensions.Logging.LoggerFactory.Create(builder =>
                      {
-                         var x = builder.AddSerilog(dispose: true);
+                         builder.AddSerilog(dispose: true);
 
                          builder.AddFilter<SerilogLoggerProvider>("Microsoft", LogLevel.Warning)
                                 .AddFilter<SerilogLoggerProvider>("System", LogLevel.Warning)

@@ -34,9 +34,7 @@ namespace CertificatesTool
             }
 
             var cmdApp = new CertManager();
-            int res = cmdApp.Start(args);
-
-            return res;
+            return cmdApp.Start(args);
         }
     }
 }

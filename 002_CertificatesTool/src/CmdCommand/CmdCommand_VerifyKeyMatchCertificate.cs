@@ -89,8 +89,7 @@ public class CmdCommand_VerifyKeyMatchCertificate : CmdCommandBase
                    var op = new RunCertificateVerifyKeyMatchCertificate(loggerFactory);
                    // The command line context is passed through so the operation writes to the
                    // same output settings as this command.
-                   var result = op.VerifyAndReturnExitCode(args, CommandLineContext);
-                   return result;
+                   return op.VerifyAndReturnExitCode(args, CommandLineContext);
                }
 
                cmdApp.ShowHelp(CommandName);

@@ -37,7 +37,7 @@ public class CmdCommand_WindowsCertificateStore : CmdCommandBase
             },
             ThrowOnError);
 
-        (_cmdWinStore).OnExecute(
+        _cmdWinStore.OnExecute(
             () =>
             {
                 cmdApp.ShowHelp(CommandName);

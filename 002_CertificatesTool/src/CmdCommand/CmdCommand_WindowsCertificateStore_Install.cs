@@ -139,8 +139,7 @@ public class CmdCommand_WindowsCertificateStore_Location_List : CmdCommandBase
 
                        var op = new RunWindowsCertificateStorage(loggerFactory);
 
-                       var result = op.RunListWindowStoreLocations(CommandLineContext);
-                       return result;
+                       return op.RunListWindowStoreLocations(CommandLineContext);
                    });
 
         return this;
@@ -184,8 +183,7 @@ public class CmdCommand_WindowsCertificateStore_StoreNames_List : CmdCommandBase
 
                        var op = new RunWindowsCertificateStorage(loggerFactory);
 
-                       var result = op.RunListWindowsStoreNames(CommandLineContext);
-                       return result;
+                       return op.RunListWindowsStoreNames(CommandLineContext);
                    });
 
         return this;

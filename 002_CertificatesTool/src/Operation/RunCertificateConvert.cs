@@ -43,11 +43,9 @@ namespace CertificatesTool.Operation
                 return exitCode;
             }
 
-            exitCode = WellKnownExitCodes.Success;
-
             Log.LogInformation(EventId, "Conversion completed.");
 
-            return exitCode;
+            return WellKnownExitCodes.Success;
         }
     }
 }

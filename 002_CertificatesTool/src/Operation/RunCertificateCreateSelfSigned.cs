@@ -13,7 +13,6 @@ using Org.BouncyCastle.OpenSsl;
 using CertificatesTool.Output;
 using Org.BouncyCastle.X509;
 using static CertificatesTool.Extensions.ParseExtensions;
-using static Org.BouncyCastle.Math.EC.ECCurve;
 
 namespace CertificatesTool.Operation
 {

@@ -11,11 +11,9 @@ using Org.BouncyCastle.Utilities;
 using Org.BouncyCastle.X509;
 using X509Certificate = Org.BouncyCastle.X509.X509Certificate;
 using Org.BouncyCastle.X509.Extension;
-using _BC = Certificates.BouncyCastle;
 using _CG = Certificates.CertificateGenerators;
 using _E = Certificates.Extensions;
 using _M = Certificates.Model;
-using _MRequest = Certificates.Model.Request;
 using _MTypes = Certificates.Model.Types;
 
 namespace CertificatesTool.Operation

@@ -66,8 +66,7 @@ namespace CertificatesTool.Operation
 
                 if (package.BPrivateKey!=null)
                 {
-                    // The first test adds nothing, because OpenSsl already differs from Default.
-                    if (infoView != InfoView.Default && infoView == InfoView.OpenSsl)
+                    if (infoView == InfoView.OpenSsl)
                     {
                         DisplayBouncyKeyInfo(package.BPrivateKey);
                     }

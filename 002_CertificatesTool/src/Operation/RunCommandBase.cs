@@ -399,8 +399,7 @@ public abstract class RunCommandBase : IDisposable
     public bool EnsureTargetCertificateType(CertificatePairPackage package, out int exitCode) {
         exitCode = WellKnownExitCodes.Success;
         if (!string.IsNullOrEmpty(package.Expectation.ExpectedOutputTypeStr)) {
-            var parsee = package.Expectation.ExpectedOutputTypeStr.ToLowerInvariant();
-            package.Expectation.ExpectedOutputTypeStr = new CultureInfo("en-Us").TextInfo.ToTitleCase(parsee).Trim('.');
+            package.Expectation.ExpectedOutputTypeStr = new CultureInfo("en-Us").TextInfo.ToTitleCase(package.Expectation.ExpectedOutputTypeStr.ToLowerInvariant()).Trim('.');
             if (Enum.TryParse(package.Expectation.ExpectedOutputTypeStr, out FileCertificateType fileType))
                 package.Expectation.ExpectedOutputType = fileType;
             else
@@ -1026,9 +1025,9 @@ public abstract class RunCommandBase : IDisposable
             }
 
             if (context.FormatManager.IsJsonWin)
-                UpdateContextInfo2(context, package.WinChain, package.BPrivateKey, ((CertificationRequest)package.CSR)?.GetCertificationRequestInfo());
+                UpdateContextInfo2(context, package.WinChain, package.BPrivateKey, package.CSR?.GetCertificationRequestInfo());
             else
-                UpdateContextInfo(context, package.BChain, package.BPrivateKey, ((CertificationRequest)package.CSR)?.GetCertificationRequestInfo());
+                UpdateContextInfo(context, package.BChain, package.BPrivateKey, package.CSR?.GetCertificationRequestInfo());
 
             package.Expectation.ExpectedMainFileFormat = orgExpectedMainFile;
             package.Expectation.ExpectedPrivateKeyFileFormat = orgExpectedPrKeyFormat;

@@ -41,7 +41,7 @@ namespace CertificatesTool.Output
             return factory != null ? new SharedLoggerFactory(factory) :
                Microsoft.Extensions.Logging.LoggerFactory.Create(builder =>
                {
-                   var x = builder.AddSerilog(dispose: true);
+                   builder.AddSerilog(dispose: true);
 
                    builder
                                 .AddFilter<SerilogLoggerProvider>("Microsoft", LogLevel.Warning)
