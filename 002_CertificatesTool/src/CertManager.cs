@@ -72,10 +72,10 @@ namespace CertificatesTool
             {
                 res = cmdApp.Execute(args);
             }
-            catch (CommandParsingException ex2)
+            catch (CommandParsingException ex)
             {
                 res = WellKnownExitCodes.InputParametersMismatch;
-                errorCaught = ex2;
+                errorCaught = ex;
                 parseExceptionCaught = true;
             }
             catch (Exception ex)

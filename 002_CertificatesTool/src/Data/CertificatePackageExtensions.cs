@@ -107,12 +107,12 @@ namespace CertificatesTool.Data
             }
 
             //find trunk
-            var firstCert = certTable.FirstOrDefault(x => x.Value.IsReferencedFromIndex == -1);
+            var firstCert = certTable.FirstOrDefault(x => x.Value.IsReferencedFromIndex == NestedCertificateOrderNode.NonIndex);
 
             // When every node is referenced, e.g. a lone self-signed certificate after
             // de-duplication, the start is the first node that both references and is referenced
             // by itself; a bundle of self-signed roots has several such nodes.
-            if (!certTable.Where(x => x.Value.IsReferencedFromIndex == -1).Any())
+            if (!certTable.Where(x => x.Value.IsReferencedFromIndex == NestedCertificateOrderNode.NonIndex).Any())
             {
                 firstCert = certTable.First(x => x.Value.IsReferencedFromIndex == x.Value.IsReferencingToIndex);
             }
@@ -125,7 +125,7 @@ namespace CertificatesTool.Data
             var currNode = firstCert.Value;
             // Stops at a root (self-reference), at a missing issuer, or once the original count is
             // reached, so a cycle cannot loop forever.
-            while (currNode.IsReferencingToIndex != -1 && currNode.IsReferencingToIndex != currNode.Index && ordererChain.Count < chain.Count)
+            while (currNode.IsReferencingToIndex != NestedCertificateOrderNode.NonIndex && currNode.IsReferencingToIndex != currNode.Index && ordererChain.Count < chain.Count)
             {
                 if (certTable.TryGetValue(currNode.Certificate.IssuerDN, out var next))
                 {

@@ -274,14 +274,14 @@ public static class PemOrPfxFileExtensions
 
             foreach (string? alias in store.Aliases.Cast<string?>())
             {
-                bool isIt = store.IsKeyEntry(alias);
-                if (!foundPrivateKey && isIt)
+                bool isKeyEntry = store.IsKeyEntry(alias);
+                if (!foundPrivateKey && isKeyEntry)
                 {
                     foundPrivateKey = true;
                     privateKey = store.GetKey(alias!);
                 }
 
-                if (isIt || store.IsCertificateEntry(alias))
+                if (isKeyEntry || store.IsCertificateEntry(alias))
                 {
                     X509CertificateEntry ent = store.GetCertificate(alias!)!;
                     if (!foundBCertificate)

@@ -12,10 +12,10 @@ public static class X509ChainElementExtensions
         string certName = e.Certificate.GetFriendlyNameOrCommonName();
         string thumb = e.Certificate.Thumbprint;
         string status = string.Join(" | ", e.ChainElementStatus.Select(s => s.StatusInformation));
-        var xtat = e.ChainElementStatus
+        var statusFlags = e.ChainElementStatus
             .Select(x => x.Status)
             .Select(x => string.Join(" | ", x.ToStringList()));
-        string states = string.Join(" ; ", xtat);
+        string states = string.Join(" ; ", statusFlags);
         string indent = "├─";
         if (level > 0)
         {

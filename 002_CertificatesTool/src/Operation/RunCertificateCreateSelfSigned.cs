@@ -50,14 +50,14 @@ namespace CertificatesTool.Operation
             // Created before the dates are parsed, so a password file is read even if a later step
             // fails.
             var passwordFinder = pwdFile.GetFilePasswordFinderOrDefault();
-            var _request = new CertificateOperationRequest(CertificatePurpose.ClientAndServer);
+            var request = new CertificateOperationRequest(CertificatePurpose.ClientAndServer);
             Log.LogDebug(EventId, "Parsing not before [arg='{notBefore}'", notBefore);
             // An omitted start date defaults to today at local midnight.
             if (!this.ParseAndValidate(notBefore, nameof(notBefore), DateTime.Now.Date, out var notBeforeDate, out exitCode))
             {
                 return exitCode;
             }
-            _request.StartDate = notBeforeDate;
+            request.StartDate = notBeforeDate;
 
 
             Log.LogDebug(EventId, "Parsing days [arg='{days}']", days);
@@ -72,31 +72,31 @@ namespace CertificatesTool.Operation
 
             // The default end follows the parsed start, e.g. a start of the 1st plus 90 days gives
             // the 91st; an explicit notAfter overrides both the default end and days.
-            var defaultExpiration = _request.StartDate.AddDays(period);
+            var defaultExpiration = request.StartDate.AddDays(period);
             if (!this.ParseAndValidate(notAfter, nameof(notAfter), defaultExpiration, out var expirationDate, out exitCode))
             {
                 return exitCode;
             }
 
-            _request.Expiration = expirationDate;
-            _request.IsCACertificate = isCA;
+            request.Expiration = expirationDate;
+            request.IsCACertificate = isCA;
 
             
-            _request.Subject = subject;
+            request.Subject = subject;
             Log.LogDebug(EventId, "Subject: [subject={subject}]", subject);
             if (!string.IsNullOrEmpty(outKey))
             {
-                _request.CertificateKeyFile = outKey;
+                request.CertificateKeyFile = outKey;
                 Log.LogDebug(EventId, "Key file: [file='{file}']", outKey);
             }
             
-            _request.CertificateFile = outFile;
+            request.CertificateFile = outFile;
             Log.LogDebug(EventId, "Certificate file: [file='{file}']", outFile);
 
             if (!string.IsNullOrEmpty(signingAlgorithm))
             {
-                _request.SigningAlgorithm = signingAlgorithm;
-                Log.LogDebug(EventId, "Signing algorithm: [signingAlgorithm={signingAlgorithm}]", _request.SigningAlgorithm);
+                request.SigningAlgorithm = signingAlgorithm;
+                Log.LogDebug(EventId, "Signing algorithm: [signingAlgorithm={signingAlgorithm}]", request.SigningAlgorithm);
             }
 
             if (!string.IsNullOrEmpty(keyLenght))
@@ -104,9 +104,9 @@ namespace CertificatesTool.Operation
                 Log.LogDebug(EventId, "Parsing private key length [keyLength={keylength}]", keyLenght);
                 // A value that does not parse gives null rather than an error, and the default
                 // length is used.
-                _request.KeyLength = keyLenght.ParseOrDefault(null);
+                request.KeyLength = keyLenght.ParseOrDefault(null);
 
-                Log.LogDebug(EventId, "Key length: [keyLength={keylength}]", _request.KeyLength);
+                Log.LogDebug(EventId, "Key length: [keyLength={keylength}]", request.KeyLength);
             }
 
 
@@ -122,13 +122,13 @@ namespace CertificatesTool.Operation
                     return WellKnownExitCodes.InputParametersMismatch;
                 }
 
-                _request.KeyUsage = keyUsage;
+                request.KeyUsage = keyUsage;
             }
             else
             {
                 // Used when no key usages are given: digital signature plus key and data
                 // encipherment, suitable for TLS endpoints.
-                _request.KeyUsage = CertificateKeyUsage.DigitalSignature | CertificateKeyUsage.KeyEncipherment | CertificateKeyUsage.DataEncipherment;
+                request.KeyUsage = CertificateKeyUsage.DigitalSignature | CertificateKeyUsage.KeyEncipherment | CertificateKeyUsage.DataEncipherment;
             }
 
             CertificateExtendedKeyUsage extendedKeyUsage = default;
@@ -141,18 +141,18 @@ namespace CertificatesTool.Operation
                     return WellKnownExitCodes.InputParametersMismatch;
                 }
 
-                _request.ExtendedKeyUsage = extendedKeyUsage;
+                request.ExtendedKeyUsage = extendedKeyUsage;
             }
             else
             {
                 // Used when no extended usage is given: both server and client authentication,
                 // matching the ClientAndServer purpose.
-                _request.ExtendedKeyUsage = CertificateExtendedKeyUsage.ServerAuthentication | CertificateExtendedKeyUsage.ClientAuthentication;
+                request.ExtendedKeyUsage = CertificateExtendedKeyUsage.ServerAuthentication | CertificateExtendedKeyUsage.ClientAuthentication;
             }
 
             Log.LogInformation(EventId, "Creating self-signed certificate...");
 
-            BouncyCertificateOperationResponse bouncyResponse = CertificateUtils.CreateCertificate(_request);
+            BouncyCertificateOperationResponse bouncyResponse = CertificateUtils.CreateCertificate(request);
          
             var package = new CertificatePairPackage(outFile, outKey, null, encryptAlgorithm) { Password = passwordFinder };
             // A self-signed certificate is its own chain, so the chain holds just this one

@@ -190,7 +190,7 @@ namespace CertificatesTool.Operation
             var isName = !String.IsNullOrEmpty(name);
             var isThumb = !String.IsNullOrEmpty(thumb);
 
-            var tuple = certs
+            var packages = certs
                 .Select(x => new { WinCert = x, FriendlyName = x.GetFriendlyNameOrCommonName() })
                 .Where(x => !isName || x.FriendlyName == name)
                 .Where(x => !isThumb || string.Equals(x.WinCert.Thumbprint, thumb, StringComparison.OrdinalIgnoreCase))
@@ -234,11 +234,11 @@ namespace CertificatesTool.Operation
 
             exitCode = WellKnownExitCodes.Success;
 
-            foreach (var tupleItem in tuple)
+            foreach (var package in packages)
             {
                 // Every certificate is processed even after a failure; only the first failing code
                 // is kept.
-                var singleExitCode = InfoFromFileAndReturnExitCode(tupleItem, showInWindow: false, showChain: false, commandLineContext);
+                var singleExitCode = InfoFromFileAndReturnExitCode(package, showInWindow: false, showChain: false, commandLineContext);
 
                 if (singleExitCode != WellKnownExitCodes.Success && exitCode == WellKnownExitCodes.Success)
                 {
@@ -262,16 +262,16 @@ namespace CertificatesTool.Operation
         {
             Log.LogDebug(EventId, "List certificate key usages");
 
-            var cmdNames = GetCertificateKeyUsages();
+            var usageNames = GetCertificateKeyUsages();
 
-            var compress = String.Join(" | ", cmdNames);
+            var joinedNames = String.Join(" | ", usageNames);
 
             if (commandLineContext.FormatManager.IsJson)
             {
-                commandLineContext.Payload = cmdNames;
+                commandLineContext.Payload = usageNames;
             }
 
-            Log.LogInformation(EventId, compress);
+            Log.LogInformation(EventId, joinedNames);
 
             return WellKnownExitCodes.Success;
         }
@@ -280,16 +280,16 @@ namespace CertificatesTool.Operation
         {
             Log.LogDebug(EventId, "List certificate key usages");
 
-            var cmdNames = GetCertificateExtendedKeyUsages();
+            var usageNames = GetCertificateExtendedKeyUsages();
 
-            var compress = String.Join(" | ", cmdNames);
+            var joinedNames = String.Join(" | ", usageNames);
 
             if (commandLineContext.FormatManager.IsJson)
             {
-                commandLineContext.Payload = cmdNames;
+                commandLineContext.Payload = usageNames;
             }
 
-            Log.LogInformation(EventId, compress);
+            Log.LogInformation(EventId, joinedNames);
 
             return WellKnownExitCodes.Success;
         }

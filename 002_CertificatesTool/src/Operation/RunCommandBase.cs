@@ -135,21 +135,21 @@ public abstract class RunCommandBase : IDisposable
     protected bool TryParseCertificateSettings(CertificateSettings settings, out int exitCode) {
         exitCode = WellKnownExitCodes.Success;
         bool isPeriodRequired = false;
-        DateTime test;
+        DateTime parsedDate;
 
 
         // Parsing of command line arguments:
         //
         Log.LogDebug(EventId, "Parsing not before [arg='{notBefore}']", settings.NotBefore);
-        if (!ParseAndValidate(settings.NotBefore, "NotBefore", DateTime.Now.Date, out test, out exitCode))
+        if (!ParseAndValidate(settings.NotBefore, "NotBefore", DateTime.Now.Date, out parsedDate, out exitCode))
             return false;
-        settings.StartDate = test;
+        settings.StartDate = parsedDate;
 
 
         Log.LogDebug(EventId, "Parsing days [arg='{days}']", settings.Days);
-        if (ParseAndValidate(settings.Days, "Days", 90, out int testInt, out exitCode)) {
+        if (ParseAndValidate(settings.Days, "Days", 90, out int days, out exitCode)) {
 
-            settings.Expiration = settings.StartDate.AddDays(testInt);
+            settings.Expiration = settings.StartDate.AddDays(days);
             isPeriodRequired = true;
         }
         else if (string.IsNullOrEmpty(settings.NotAfter)) {
@@ -158,8 +158,8 @@ public abstract class RunCommandBase : IDisposable
         Log.LogDebug(EventId, "Parsing not after [arg='{notAfter}']", settings.NotAfter);
         // An empty NotAfter falls back to the Expiration just computed, so Days is kept. A bad
         // NotAfter is tolerated as long as Days parsed.
-        if (ParseAndValidate(settings.NotAfter, "NotAfter", settings.Expiration, out test, out exitCode)) {
-            settings.Expiration = test;
+        if (ParseAndValidate(settings.NotAfter, "NotAfter", settings.Expiration, out parsedDate, out exitCode)) {
+            settings.Expiration = parsedDate;
         }
         else if (!isPeriodRequired) {
             return false;
@@ -177,15 +177,15 @@ public abstract class RunCommandBase : IDisposable
         if (typeof(T) == typeof(DateTime))
         {
             var defaultValueConverted = (DateTime)(object)defaultValue;
-            bool processed = ParseAndValidateDateTime(valueStr, paramName, defaultValueConverted, out DateTime parsedValue2, out exitCode);
-            parsedValue = (T)(object)parsedValue2;
+            bool processed = ParseAndValidateDateTime(valueStr, paramName, defaultValueConverted, out DateTime parsedDateTime, out exitCode);
+            parsedValue = (T)(object)parsedDateTime;
             return processed;
         }
         else if (typeof(T) == typeof(int))
         {
             var defaultValueConverted = (int)(object)defaultValue;
-            bool processed = ParseAndValidateInt(valueStr, paramName, defaultValueConverted, out int parsedValue2, out exitCode);
-            parsedValue = (T)(object)parsedValue2;
+            bool processed = ParseAndValidateInt(valueStr, paramName, defaultValueConverted, out int parsedInt, out exitCode);
+            parsedValue = (T)(object)parsedInt;
             return processed;
         }
         throw new NotSupportedException(typeof(T).Name);
@@ -923,11 +923,11 @@ public abstract class RunCommandBase : IDisposable
 
     public void DisplayCertificateSignRequestInfo(CertificationRequestInfo c)
     {
-        SignatureAlgorithmUtilities.TryGetAlgoritmName(c.SubjectPublicKeyInfo.AlgorithmID.Algorithm.Id, out string s);
+        SignatureAlgorithmUtilities.TryGetAlgoritmName(c.SubjectPublicKeyInfo.AlgorithmID.Algorithm.Id, out string algorithmName);
         Log.LogInformation(EventId, "Pkcs Certificate Request");
         Log.LogInformation(EventId, "Subject: {subject}", c.Subject);
         Log.LogInformation(EventId, "Version: {version}", c.Version);
-        Log.LogInformation(EventId, "Public key algorithm: {algorithm} [{oid}]", s, c.SubjectPublicKeyInfo.AlgorithmID.Algorithm);
+        Log.LogInformation(EventId, "Public key algorithm: {algorithm} [{oid}]", algorithmName, c.SubjectPublicKeyInfo.AlgorithmID.Algorithm);
         Log.LogInformation(EventId, "Public key data: {data}", c.SubjectPublicKeyInfo.PublicKeyData);
         if (c.Attributes != null)
         {
@@ -1025,7 +1025,7 @@ public abstract class RunCommandBase : IDisposable
             }
 
             if (context.FormatManager.IsJsonWin)
-                UpdateContextInfo2(context, package.WinChain, package.BPrivateKey, package.CSR?.GetCertificationRequestInfo());
+                UpdateContextInfo(context, package.WinChain, package.BPrivateKey, package.CSR?.GetCertificationRequestInfo());
             else
                 UpdateContextInfo(context, package.BChain, package.BPrivateKey, package.CSR?.GetCertificationRequestInfo());
 
@@ -1050,7 +1050,7 @@ public abstract class RunCommandBase : IDisposable
         }
     }
 
-    private void UpdateContextInfo2(CommandLineContext context, ICollection<X509Certificate2> chain, AsymmetricCipherKeyPair keyPair, CertificationRequestInfo certificateSignRequest) {
+    private void UpdateContextInfo(CommandLineContext context, ICollection<X509Certificate2> chain, AsymmetricCipherKeyPair keyPair, CertificationRequestInfo certificateSignRequest) {
         if (context.FormatManager.IsJson)
         {
             context.Payload = chain.CreatePayload(keyPair, certificateSignRequest);

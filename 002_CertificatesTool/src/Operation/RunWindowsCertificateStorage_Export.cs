@@ -115,7 +115,7 @@ namespace CertificatesTool.Operation
         private int ExportCertificates(string dir, string name, string thumb, CertificatePairPackage outPackage, bool ca, bool ignoreExportErrors, out int exitCode,
                                        int limit, StoreName storeName, StoreLocation storeLocation, bool singleFile)
         {
-            var cert = WindowsCertificateStorage.GetAllStorageCertificates(storeName, storeLocation);
+            var storeCertificates = WindowsCertificateStorage.GetAllStorageCertificates(storeName, storeLocation);
 
             var selectionMode = DetectCertificateSelectionMode(thumb, name, ca);
 
@@ -128,20 +128,20 @@ namespace CertificatesTool.Operation
                 case CertificateSelectionMode.Thumbprint:
                     // Thumbprints are compared case-insensitively, so lower-case hex input matches
                     // the store's upper-case value.
-                    certs = cert.Where(cert => string.Equals(cert.Thumbprint, thumb, StringComparison.OrdinalIgnoreCase));
+                    certs = storeCertificates.Where(cert => string.Equals(cert.Thumbprint, thumb, StringComparison.OrdinalIgnoreCase));
                     break;
 
                 case CertificateSelectionMode.Name:
                     // Name matching is exact and case-sensitive.
-                    certs = cert.Where(cert => string.Equals(cert.GetFriendlyNameOrCommonName(), name, StringComparison.InvariantCulture));
+                    certs = storeCertificates.Where(cert => string.Equals(cert.GetFriendlyNameOrCommonName(), name, StringComparison.InvariantCulture));
                     break;
 
                 case CertificateSelectionMode.CA:
-                    certs = cert.Where(cert => cert.IsCa());
+                    certs = storeCertificates.Where(cert => cert.IsCa());
                     break;
 
                 case CertificateSelectionMode.All:
-                    certs = cert;
+                    certs = storeCertificates;
                     break;
             }
 
@@ -297,7 +297,7 @@ namespace CertificatesTool.Operation
             }
 
             string file;
-            string ext;
+            string fileName;
             string desiredFileName;
 
             if (!hasMainFile)
@@ -330,11 +330,11 @@ namespace CertificatesTool.Operation
                 dir = Directory.GetCurrentDirectory();
             }
 
-            ext = Path.GetFileName(file);
+            fileName = Path.GetFileName(file);
 
             // Picks a free name by appending _1, _2… so existing files are never overwritten; it
             // throws after 999 tries.
-            file = FileExtensions.CreateUniqueFileName(dir, ext, changeExt: true);
+            file = FileExtensions.CreateUniqueFileName(dir, fileName, changeExt: true);
 
             desiredFileName = package.MainFileName;
 
